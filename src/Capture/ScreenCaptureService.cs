@@ -141,6 +141,31 @@ internal sealed partial class CaptureSession : IDisposable
     private bool _disposed;
 
     /// <summary>
+    /// Creates a BGRA-capable hardware device, the WGC item for the monitor, a free-threaded
+    /// two-buffer frame pool and the capture session, then starts capturing.
+    /// </summary>
+    public CaptureSession(nint monitor)
+    {
+        Vortice.Direct3D11.D3D11.D3D11CreateDevice(
+            null,
+            Vortice.Direct3D.DriverType.Hardware,
+            Vortice.Direct3D11.DeviceCreationFlags.BgraSupport,
+            null!,
+            out _device!,
+            out _context!).CheckError();
+        _winrtDevice = Direct3D11Interop.CreateDevice(_device);
+        _item = CreateItemForMonitor(monitor);
+        _framePool = Windows.Graphics.Capture.Direct3D11CaptureFramePool.CreateFreeThreaded(
+            _winrtDevice,
+            Windows.Graphics.DirectX.DirectXPixelFormat.B8G8R8A8UIntNormalized,
+            2,
+            _item.Size);
+        _framePool.FrameArrived += OnFrameArrived;
+        _captureSession = _framePool.CreateCaptureSession(_item);
+        _captureSession.StartCapture();
+    }
+
+    /// <summary>
     /// GraphicsCaptureItem.CreateForMonitor via the IGraphicsCaptureItemInterop interface
     /// activated off the GraphicsCaptureItem factory. The class id is handed in as an HSTRING
     /// created with WindowsCreateString and released with WindowsDeleteString.

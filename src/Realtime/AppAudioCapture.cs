@@ -1,5 +1,4 @@
 using NAudio.CoreAudioApi;
-using NAudio.Wasapi;
 using NAudio.Wave;
 
 namespace Fenvoria.Realtime;
@@ -312,7 +311,7 @@ public sealed class AppAudioCapture : IDisposable
 
     // ---- NAudio3 capture callback target ----
 
-    private void OnDataAvailable(ReadOnlySpan<byte> buffer, AudioClientBufferFlags flags)
+    private void OnDataAvailable(ReadOnlySpan<byte> buffer, AudioClientBufferFlags flags, long devicePosition, long qpcPosition)
     {
         if (_stopRequested) return;
 

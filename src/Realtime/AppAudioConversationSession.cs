@@ -75,7 +75,7 @@ public sealed class AppAudioConversationSession : IDisposable
         _ended = false;
         _cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
 
-        _live = new AppAudioRealtimeSession(_targetLanguageIso, monitorTranslatedAudio: false); // playback via the virtual sink only
+        _live = new AppAudioRealtimeSession(_targetLanguageIso, subtitlesEnabled: false); // playback via the virtual sink only
         _cap = new ConversationMicCapture();
         _out = new ConversationAudioOutput(_pendingMonitor); // apply the pre-Start monitor setting at construction
 

@@ -1,7 +1,6 @@
 using System.Threading;
 using Fenvoria.Logging;
 using NAudio.CoreAudioApi;
-using NAudio.Wasapi;
 using NAudio.Wave;
 
 namespace Fenvoria.Realtime;
@@ -210,7 +209,7 @@ public sealed class ConversationAudioOutput : IDisposable
     }
 
     // ---- Monitor capture → WaveOut playback. ----
-    private void OnMonitorData(System.ReadOnlySpan<byte> buffer, AudioClientBufferFlags flags)
+    private void OnMonitorData(System.ReadOnlySpan<byte> buffer, AudioClientBufferFlags flags, long devicePosition, long qpcPosition)
     {
         // Runs on the capture thread without the lock; reading the field once means a concurrent
         // StopMonitorLocked can only null it for later callbacks, not during this one.

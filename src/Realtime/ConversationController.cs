@@ -114,7 +114,7 @@ public sealed class ConversationController : IDisposable
                 // branches call EnsureBalanceAsync so that _balanceAtStart is set for the
                 // remaining-time display.
                 await EnsureBalanceAsync();
-                var dlg = new AppAudioConsentDialog(RatePerMinute, AuthService.Shared.Balance, hotkeyMode: viaHotkey, skipNextMode: true)
+                var dlg = new AppAudioConsentDialog(RatePerMinute, AuthService.Shared.Balance, showHotkeySkipOption: viaHotkey, isConversation: true)
                 {
                     Owner = owner,
                 };
@@ -279,8 +279,8 @@ public sealed class ConversationController : IDisposable
         // MonitorEnabled setter.
         var monitorSnapshot = AppSettings.Shared.ConversationMonitorEnabled;
         var session = new AppAudioConversationSession(
-            captureDeviceId: AppSettings.Shared.ConversationMicDeviceId,
-            targetIso: AppSettings.Shared.ConversationTargetLanguage,
+            micDeviceId: AppSettings.Shared.ConversationMicDeviceId,
+            targetLanguageIso: AppSettings.Shared.ConversationTargetLanguage,
             monitorEnabled: monitorSnapshot);
         // The session is stored before StartAsync, so IsRunning and RequestStop can see it while
         // it connects.
@@ -393,7 +393,7 @@ public sealed class ConversationController : IDisposable
                     new FirebaseAuthClient(),
                     getSession: () => AuthService.Shared.GetSession(),
                     persistSession: s => AuthService.Shared.PersistSession(s),
-                    onAuthenticationFailed: () => AuthService.Shared.HandleServerSignOut());
+                    onSignedOut: () => AuthService.Shared.HandleServerSignOut());
                 var sub = await server.GetMySubscriptionAsync();
                 AuthService.Shared.UpdateBalance(sub.Balance);
             }

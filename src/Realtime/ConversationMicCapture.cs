@@ -2,7 +2,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Fenvoria.Logging;
 using NAudio.CoreAudioApi;
-using NAudio.Wasapi;
 using NAudio.Wave;
 using WinrtAppCapability = Windows.Security.Authorization.AppCapabilityAccess.AppCapability;
 using WinrtAppCapabilityAccessStatus =
@@ -304,7 +303,9 @@ public sealed class ConversationMicCapture : IDisposable
     // NAudio invokes DataAvailable on its capture thread.
     private void OnDataAvailable(
         ReadOnlySpan<byte> buffer,
-        AudioClientBufferFlags flags)
+        AudioClientBufferFlags flags,
+        long devicePosition,
+        long qpcPosition)
     {
         // Once Stop has begun, late callbacks are ignored so no chunk is emitted after the final
         // flush.

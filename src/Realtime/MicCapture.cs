@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Windows.Security.Authorization.AppCapabilityAccess;
 using Fenvoria.Logging;
 using NAudio.CoreAudioApi;
-using NAudio.Wasapi;
 using NAudio.Wave;
 
 namespace Fenvoria.Realtime
@@ -311,7 +310,7 @@ namespace Fenvoria.Realtime
             return null;
         }
 
-        private void OnDataAvailable(ReadOnlySpan<byte> buffer, AudioClientBufferFlags flags)
+        private void OnDataAvailable(ReadOnlySpan<byte> buffer, AudioClientBufferFlags flags, long devicePosition, long qpcPosition)
         {
             // Buffers that arrive after Stop has begun are dropped, so no chunk is emitted after
             // teardown starts.

@@ -424,7 +424,7 @@ public sealed class TranslationPipeline : IDisposable
         // the sequence for the apply cursor to wait on.
         var seq = _imgSeqNext++;
         Log.Info($"Manual trigger: submitting image #{seq} {image.Width}×{image.Height} to cloud AI");
-        _worker.SubmitImageTask(image, seq, isBurst: false);
+        _worker.SubmitImageTask(image, seq, fromBurst: false);
     }
 
     /// <summary>
@@ -515,7 +515,7 @@ public sealed class TranslationPipeline : IDisposable
     /// </summary>
     private async Task ShowFriendlyErrorAsync(Exception ex)
     {
-        var mapping = UserFacingError.Map(ex, onAction: () => Fenvoria.UI.Settings.SettingsWindow.ShowOrFocus());
+        var mapping = UserFacingError.Map(ex, onOpenSettings: () => Fenvoria.UI.Settings.SettingsWindow.ShowOrFocus());
 
         var shown = ToastService.ShowError(
             mapping.Message,
@@ -671,7 +671,7 @@ public sealed class TranslationPipeline : IDisposable
             // Skipped and failed frames consume no seq.
             var seq = _imgSeqNext++;
             Log.Info($"Burst: submitting frame #{seq} {image.Width}×{image.Height}");
-            _worker.SubmitImageTask(image, seq, isBurst: true);
+            _worker.SubmitImageTask(image, seq, fromBurst: true);
 
             // Status line in the Output window — shows burst is alive + remaining balance.
             _burstShotsThisSession++;

@@ -265,7 +265,7 @@ public partial class PlansDialog : Window
             body,
             confirmLabel,
             i18n.LookupString("Common_Cancel"),
-            onConfirm: () => _ = PerformChangePlanAsync(btn, productId));
+            onPrimary: () => _ = PerformChangePlanAsync(btn, productId));
     }
 
     private async Task PerformChangePlanAsync(Button btn, string productId)
@@ -471,7 +471,7 @@ public partial class PlansDialog : Window
             i18n.LookupString("Plans_Cancel_Confirm_Body"),
             i18n.LookupString("Plans_CancelSub"),
             i18n.LookupString("Plans_Cancel_Dismiss"),
-            onConfirm: () => _ = PerformCancelAsync());
+            onPrimary: () => _ = PerformCancelAsync());
     }
 
     /// <summary>

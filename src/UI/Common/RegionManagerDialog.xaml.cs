@@ -193,9 +193,9 @@ public partial class RegionManagerDialog : Window
             loc.LookupString("Home_Regions_Delete_Title"),
             string.Format(loc.LookupString("Home_Regions_Delete_Heading_Format"), vm.Region.Name),
             loc.LookupString("Home_Regions_Delete_Body"),
-            confirmLabel: loc.LookupString("Home_Regions_Delete_Confirm"),
-            cancelLabel:  loc.LookupString("Home_Regions_Delete_Cancel"),
-            onConfirm:    () =>
+            primaryButtonText: loc.LookupString("Home_Regions_Delete_Confirm"),
+            secondaryButtonText: loc.LookupString("Home_Regions_Delete_Cancel"),
+            onPrimary: () =>
             {
                 _items.Remove(vm);
                 Persist();

@@ -92,7 +92,7 @@ public partial class VoiceSourceDialog : Window
         SourceList.ItemsSource = items;
 
         // Select current.
-        string? current = Settings.AppSettings.Shared.VoiceInputDeviceId;
+        string? current = Fenvoria.Settings.AppSettings.Shared.VoiceInputDeviceId;
         SourceItem? sel = null;
         foreach (var it in items)
         {
@@ -113,7 +113,7 @@ public partial class VoiceSourceDialog : Window
 
         GuidanceText.Text = string.Format(
             loc.LookupString("VoiceSource_Guidance_Format"),
-            Settings.AppSettings.Shared.VoiceHotkey.DisplayString);
+            Fenvoria.Settings.AppSettings.Shared.VoiceHotkey.DisplayString);
     }
 
     private void ShowListPanel()
@@ -168,7 +168,7 @@ public partial class VoiceSourceDialog : Window
         {
             // An empty id is normalized to null, so null stays the single way of storing "system
             // default".
-            Settings.AppSettings.Shared.VoiceInputDeviceId
+            Fenvoria.Settings.AppSettings.Shared.VoiceInputDeviceId
                 = string.IsNullOrEmpty(item.DeviceId) ? null : item.DeviceId;
         }
         // With no selection, the setting is left unchanged but the dialog still reports true.

@@ -200,7 +200,7 @@ namespace Fenvoria.UI.Components
             var path = new Path
             {
                 Tag = captionKey,
-                Data = ArcGeometry.Build(width, 8, svHeightFraction: 0.7),
+                Data = ArcGeometry.Build(width, 8, crestLift: 0.7),
                 Stroke = (Brush)host.FindResource("ArcGradientHorizontalBrush"),
                 StrokeThickness = 1.4,
                 StrokeStartLineCap = PenLineCap.Round,

@@ -46,7 +46,7 @@ namespace Fenvoria.UI.Components.Arc
             // degenerate, so nothing is built until a real size arrives.
             if (ActualWidth <= 0 || ActualHeight <= 0) return;
 
-            var geom = ArcGeometry.Build(ActualWidth, ActualHeight, tension: 0.7);
+            var geom = ArcGeometry.Build(ActualWidth, ActualHeight, crestLift: 0.7);
 
             // Build (or rebuild) the visual content.
             if (_canvas == null) _canvas = new Canvas();

@@ -34,7 +34,7 @@ namespace Fenvoria.UI.Components.Arc
 
             var path = new Path
             {
-                Data = ArcGeometry.Build(arcW, arcH, tension: 0.9),
+                Data = ArcGeometry.Build(arcW, arcH, crestLift: 0.9),
                 Stroke = (Brush)content.FindResource("ArcGradientHorizontalBrush"),
                 StrokeThickness = 2.4,
                 StrokeStartLineCap = PenLineCap.Round,

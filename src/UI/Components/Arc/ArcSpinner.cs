@@ -50,7 +50,7 @@ namespace Fenvoria.UI.Components.Arc
 
             var bg = new Canvas { Width = ActualWidth, Height = ActualHeight };
 
-            var arcGeom = ArcGeometry.Build(ActualWidth, ActualHeight, tension: 0.6);
+            var arcGeom = ArcGeometry.Build(ActualWidth, ActualHeight, crestLift: 0.6);
             _backgroundArc = new Path
             {
                 Data = arcGeom,

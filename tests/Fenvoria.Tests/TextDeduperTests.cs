@@ -1,0 +1,10 @@
+using Fenvoria.Dedup;
+using Xunit;
+
+namespace Fenvoria.Tests;
+
+public class TextDeduperTests
+{
+    [Fact]
+    public void Placeholder() { }
+}
