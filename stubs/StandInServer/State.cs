@@ -150,7 +150,6 @@ public sealed class State
             }
             if (entry.ExpiresAt <= DateTimeOffset.UtcNow)
             {
-                _idTokens.Remove(token);
                 error = "id token expired";
                 return null;
             }
