@@ -30,7 +30,7 @@ public static class SignIn
 
             var code = state.IssueCode(email!, continueUrl, request.ServerBase());
             Console.WriteLine($"[outbox] Sign-in email to {email} (valid {State.CodeLifetime.TotalMinutes:0} min): {code.Link}");
-            return Results.Json(new { kind = "identitytoolkit#GetOobConfirmationCodeResponse", email });
+            return Results.Json(new { email });
         });
 
         // The link in the "email": redirects to the continue URL with mode=signIn&oobCode=...
@@ -83,7 +83,6 @@ public static class SignIn
             Console.WriteLine($"[sign-in] {user!.Email} signed in{(isNewUser ? " (new user)" : "")}");
             return Results.Json(new
             {
-                kind = "identitytoolkit#EmailLinkSigninResponse",
                 idToken,
                 refreshToken,
                 expiresIn = State.IdTokenLifetimeSeconds.ToString(),
