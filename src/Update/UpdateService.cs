@@ -20,7 +20,9 @@ namespace Fenvoria.Update;
 public sealed class UpdateService
 {
     // /api/release is the one stable-across-releases URL.
-    private const string ManifestUrl = "https://updates.example/api/release";
+    // Override with FENVORIA_UPDATE_MANIFEST_URL="http://127.0.0.1:5080/api/release" to use a feed on this machine.
+    private static readonly string ManifestUrl = Environment.GetEnvironmentVariable("FENVORIA_UPDATE_MANIFEST_URL")
+        ?? "https://updates.example/api/release";
     private const string UserAgent = "Fenvoria-Updater/1.0";
 
     public enum CheckState
@@ -166,6 +168,15 @@ public sealed class UpdateService
     // and touch DispatcherObjects directly in the handler, while checks may
     // complete on a thread-pool thread.
     private void Raise()
+    {
+        // With no subscribers (as in tests) nothing runs, and WPF, which may be absent there, is
+        // never loaded.
+        if (Changed is null) return;
+        RaiseOnDispatcher();
+    }
+
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    private void RaiseOnDispatcher()
     {
         var dispatcher = System.Windows.Application.Current?.Dispatcher;
         // With no WPF Application (for example in tests), or when already on the UI thread,
