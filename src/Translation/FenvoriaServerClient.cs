@@ -834,12 +834,16 @@ namespace Fenvoria.Translation
                 ? (errProp.GetString() ?? "server_error")
                 : "server_error";
 
-            // Every status outside 400, 401, 403 and 429 maps to "Http<code>". For example, 503
-            // becomes "Http503", which IsRetriable matches by prefix.
+            // 402, 412 and 502 carry the kinds callers branch on; every other status outside 400,
+            // 401, 403 and 429 maps to "Http<code>". For example, 503 becomes "Http503", which
+            // IsRetriable matches by prefix; "Upstream" (502) is retried through its HttpStatus.
             return httpStatus switch
             {
                 401 => ("Unauthenticated", errorKey),
                 400 or 403 or 429 => ("InvalidArgument", errorKey),
+                402 => ("InsufficientBalance", errorKey),
+                412 => ("FailedPrecondition", errorKey),
+                502 => ("Upstream", errorKey),
                 >= 500 => ($"Http{httpStatus}", errorKey),
                 _ => ($"Http{httpStatus}", errorKey),
             };
