@@ -474,6 +474,33 @@ public partial class PlansDialog : Window
             onPrimary: () => _ = PerformCancelAsync());
     }
 
+    private async Task PerformCancelAsync()
+    {
+        var i18n = LocalizationManager.Instance;
+        CancelSubButton.IsEnabled = false;
+        var originalContent = CancelSubButton.Content;
+        CancelSubButton.Content = i18n.LookupString("Plans_CTA_Loading");
+
+        try
+        {
+            await MakeServerClient().CancelMySubscriptionAsync();
+            ToastService.ShowSuccess(
+                i18n.LookupString("Plans_Cancel_Success_Body"),
+                i18n.LookupString("Plans_Cancel_Success_Title"));
+            await RefreshManagePanelAsync();
+        }
+        catch (Exception ex)
+        {
+            Log.Warn("PlansDialog: cancelMySubscription failed: " + ex.Message);
+            ShowError("Plans_Error_Generic");
+        }
+        finally
+        {
+            CancelSubButton.IsEnabled = true;
+            CancelSubButton.Content = originalContent;
+        }
+    }
+
     /// <summary>
     /// Every exception is caught here because an async void handler would otherwise crash the
     /// dispatcher.
