@@ -271,9 +271,10 @@ public partial class PlansDialog : Window
     private async Task PerformChangePlanAsync(Button btn, string productId)
     {
         var i18n = LocalizationManager.Instance;
-        // The button is captured before the confirm dialog and restored in finally, so it stays
-        // disabled only while the request runs.
+        // The button is captured before the confirm dialog and restored in finally unless the
+        // refresh after a change has relabelled the cards (the new plan reads "current").
         var originalContent = btn.Content;
+        var relabelled = false;
         btn.IsEnabled = false;
         btn.Content = i18n.LookupString("Plans_CTA_Loading");
 
@@ -301,6 +302,7 @@ public partial class PlansDialog : Window
             // The refresh runs inside the try, so a refresh failure is caught by its own handler
             // and does not reach the error toasts here.
             await RefreshManagePanelAsync();
+            relabelled = true;
         }
         catch (FenvoriaServerClient.ServerException ex)
         {
@@ -315,8 +317,11 @@ public partial class PlansDialog : Window
         }
         finally
         {
-            btn.IsEnabled = true;
-            btn.Content = originalContent;
+            if (!relabelled)
+            {
+                btn.IsEnabled = true;
+                btn.Content = originalContent;
+            }
         }
     }
 
