@@ -4,8 +4,8 @@ using Xunit;
 
 namespace Fenvoria.Tests;
 
-/// <summary>AuthStore reads and writes the one data/auth.json; other tests that touch it share this collection.</summary>
-[Collection(AuthFileCollection.Name)]
+/// <summary>AuthStore reads and writes the one data/auth.json, as the sign-in tests do.</summary>
+[Collection("Loopback")]
 public class AuthStoreTests : IDisposable
 {
     public void Dispose() => AuthStore.Clear();
@@ -61,8 +61,3 @@ public class AuthStoreTests : IDisposable
     }
 }
 
-[CollectionDefinition(Name)]
-public class AuthFileCollection
-{
-    public const string Name = "auth.json";
-}
