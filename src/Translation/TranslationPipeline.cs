@@ -437,6 +437,9 @@ public sealed class TranslationPipeline : IDisposable
     private void OnImageResultArrived(long seq, bool fromBurst, bool ok,
         IReadOnlyList<(string Source, string Translation)> pairs)
     {
+        // A failed burst call stops the burst on arrival, as ErrorOccurred does for text calls, so a
+        // failing burst (e.g. balance exhausted) stops instead of firing every interval.
+        if (fromBurst && !ok) StopBurst();
         _imgReorder[seq] = (fromBurst, ok, pairs);
         while (_imgReorder.TryGetValue(_imgApplyCursor, out var entry))
         {
@@ -444,7 +447,7 @@ public sealed class TranslationPipeline : IDisposable
             // never holds an entry below the cursor from this path.
             _imgReorder.Remove(_imgApplyCursor);
             _imgApplyCursor++;
-            // Failures are surfaced through the worker's ErrorOccurred subscription.
+            // A failure was already toasted by the worker and stopped the burst on arrival.
             if (entry.FromBurst && !entry.Ok)
                 continue;
             ApplyImagePairs(entry.Pairs, entry.FromBurst);
@@ -497,7 +500,8 @@ public sealed class TranslationPipeline : IDisposable
         {
             // Remove ensures each novel source is taken once. If the same source appears twice in
             // one response, only its first pair, in the cloud's order, is kept.
-            if (novelSet.Remove(p.Source))
+            // FilterNovel returns trimmed lines, so the lookup trims too.
+            if (novelSet.Remove(p.Source.Trim()))
             {
                 orderedSources.Add(p.Source);
                 orderedTranslations.Add(p.Translation);
