@@ -469,9 +469,9 @@ public sealed class AppAudioRealtimeSession : IDisposable
     public async Task StopAsync()
     {
         _stopped = true;
-        try { _cts?.Cancel(); } catch { }
         // The close message and close handshake are attempted only on an open socket; either
-        // failing still leads to the clean MarkDead below.
+        // failing still leads to the clean MarkDead below. They go out before the cancel, since
+        // cancelling aborts the socket.
         if (_ws.State == WebSocketState.Open)
         {
             try
@@ -483,6 +483,7 @@ public sealed class AppAudioRealtimeSession : IDisposable
             try { await _ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "stop", CancellationToken.None).ConfigureAwait(false); }
             catch { }
         }
+        try { _cts?.Cancel(); } catch { }
         MarkDead("");   // explicit stop → clean, no Failed, dot off
     }
 
