@@ -26,7 +26,7 @@ public partial class ConversationSourceDialog : Window
     /// Pairs of display name and language code; the combo box index maps straight into this array,
     /// so their order must match.
     /// </summary>
-    private static readonly (string, string)[] Languages =
+    internal static readonly (string, string)[] Languages =
     {
         ("简体中文", "zh"),
         ("English", "en"),
