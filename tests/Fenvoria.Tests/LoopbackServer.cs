@@ -7,9 +7,9 @@ using Xunit;
 namespace Fenvoria.Tests;
 
 /// <summary>
-/// One loopback HTTP server for the tests of the server and sign-in clients. The program reads
-/// FENVORIA_API_BASE and FENVORIA_AUTH_BASE once, so both point here before any test runs, and each
-/// test sets <see cref="Handler"/>. The tests that use it share the "Loopback" collection, which
+/// One loopback HTTP server for the tests of the server, sign-in and update clients. The program
+/// reads FENVORIA_API_BASE, FENVORIA_AUTH_BASE and FENVORIA_UPDATE_MANIFEST_URL once, so they point
+/// here before any test runs, and each test sets <see cref="Handler"/>. The tests that use it share the "Loopback" collection, which
 /// also serialises their use of AuthService.Shared and data/auth.json.
 /// </summary>
 public static class LoopbackServer
@@ -28,6 +28,7 @@ public static class LoopbackServer
         listener.Start();
         Environment.SetEnvironmentVariable("FENVORIA_API_BASE", Base);
         Environment.SetEnvironmentVariable("FENVORIA_AUTH_BASE", Base);
+        Environment.SetEnvironmentVariable("FENVORIA_UPDATE_MANIFEST_URL", Base + "/api/release");
         _ = Task.Run(async () =>
         {
             while (true)

@@ -6,6 +6,7 @@ using Xunit;
 
 namespace Fenvoria.Tests;
 
+[Collection("Loopback")]
 public class UpdateInstallerTests
 {
     // Where the installer unpacks the package (its fixed temporary folder).
@@ -65,9 +66,12 @@ public class UpdateInstallerTests
 
     private static async Task Install(byte[] zip, string sha256, IProgress<UpdateInstaller.Progress> progress, CancellationToken ct)
     {
-        var port = UpdateServiceTests.FreePort();
-        using var server = UpdateServiceTests.Serve(port, "/update.zip", zip);
-        var manifest = new ReleaseManifest { Version = "9.0.0", DownloadUrl = $"http://127.0.0.1:{port}/update.zip", Sha256 = sha256 };
+        LoopbackServer.Handler = async ctx =>
+        {
+            ctx.Response.ContentLength64 = zip.Length;
+            await ctx.Response.OutputStream.WriteAsync(zip);
+        };
+        var manifest = new ReleaseManifest { Version = "9.0.0", DownloadUrl = LoopbackServer.Base + "/update.zip", Sha256 = sha256 };
         await UpdateInstaller.RunAsync(manifest, progress, ct);
     }
 
