@@ -186,6 +186,7 @@ public sealed class TranslationPipeline : IDisposable
                 if (rect is null)
                 {
                     Log.Info("Flash translate: region selection cancelled");
+                    ReturnHome();
                     return;
                 }
                 _ = HandleFlashCaptureAsync(rect.Value);
@@ -204,12 +205,14 @@ public sealed class TranslationPipeline : IDisposable
         catch (Exception ex)
         {
             Log.Warn("Flash capture failed: " + ex.Message);
+            ReturnHome();
             await ShowFriendlyErrorAsync(ex).ConfigureAwait(true);
             return;
         }
 
         // Hand the image off to the Flash result window.
         var window = new FlashResultWindow(captureRect, image);
+        window.Closed += (_, _) => ReturnHome();
         window.Show();
         await window.SubmitAsync().ConfigureAwait(true);
     }
@@ -347,11 +350,21 @@ public sealed class TranslationPipeline : IDisposable
                     // an earlier step stays in the field but is unused until the next Ready.
                     Current = State.Idle;
                     Log.Info("Pipeline: capture-region selection cancelled");
+                    ReturnHome();
                     return;
                 }
                 _captureRectPx = rect.Value;
                 StartSelectingOutputRegion();
             });
+    }
+
+    /// <summary>
+    /// Brings back the main window that a selection closed, once the user is done with it and no
+    /// other selection or Ready overlay has taken over the screen.
+    /// </summary>
+    private void ReturnHome()
+    {
+        if (Current == State.Idle && !_flashSelectionInProgress) HomeWindow.ShowOrFocus();
     }
 
     private void StartSelectingOutputRegion()
@@ -377,6 +390,7 @@ public sealed class TranslationPipeline : IDisposable
                 {
                     Current = State.Idle;
                     Log.Info("Pipeline: output-region selection cancelled");
+                    ReturnHome();
                     return;
                 }
                 _outputRectPx = rect.Value;
