@@ -96,7 +96,9 @@ public static class LiveAudio
                     charged = owed;
                     if (balance <= 0)
                     {
-                        await EndAsync(socket, "balance_ended", ct);
+                        // A spent balance ends the session with a plain close; the program's
+                        // reconnect is then refused with 402 above.
+                        await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "balance_ended", ct);
                         return;
                     }
 
