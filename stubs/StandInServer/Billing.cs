@@ -1,7 +1,7 @@
 // Part of the stand-in server for development on this machine.
 // Stands in for billing. It is a plain stand-in that takes no payment: every user is unpaid,
-// checkout and the customer portal are pages on this server saying so, and cancel, resume and
-// plan changes answer that there is no active subscription. Nothing here can make a user paid.
+// checkout is a page on this server saying so, and cancel, resume and plan changes answer that
+// there is no active subscription. Nothing here can make a user paid.
 
 namespace StandInServer;
 
@@ -26,12 +26,6 @@ public static class Billing
             });
         });
 
-        api.MapPost("/billing/portal", (HttpContext http) =>
-        {
-            var id = state.NewPortalSession(http.CurrentUser());
-            return Results.Json(new { portalUrl = $"{http.Request.ServerBase()}/billing/portal/{id}" });
-        });
-
         api.MapPost("/billing/subscription/cancel", () => NoActiveSubscription());
         api.MapPost("/billing/subscription/resume", () => NoActiveSubscription());
         api.MapPost("/billing/subscription/change", async (HttpContext http) =>
@@ -42,7 +36,7 @@ public static class Billing
             return NoActiveSubscription();
         });
 
-        // The pages the checkout and portal URLs open in the browser.
+        // The page the checkout URL opens in the browser.
         app.MapGet("/billing/checkout/{id}", (string id) =>
         {
             var checkout = state.FindCheckout(id);
@@ -51,15 +45,6 @@ public static class Billing
                 $"Checkout {checkout.Id} for product {checkout.ProductId}, started by {checkout.User.Email} " +
                 $"at {checkout.CreatedAt:yyyy-MM-dd HH:mm:ss} UTC.",
                 "No payment is taken here. This is the development stand-in server; the account stays unpaid.");
-        });
-
-        app.MapGet("/billing/portal/{id}", (string id) =>
-        {
-            var user = state.FindPortalSession(id);
-            if (user is null) return Results.NotFound();
-            return Api.Page("Billing portal (stand-in)",
-                $"Account {user.Email}: balance {state.BalanceOf(user)}, no subscription.",
-                "No payment is taken here. This is the development stand-in server; there is nothing to manage.");
         });
     }
 

@@ -1,9 +1,8 @@
 // Part of the stand-in server for development on this machine.
 // Starts the stand-in for the translation API, the sign-in service, billing (no payment is
 // taken), live audio and the update feed, listening on http://127.0.0.1:5080 unless --urls
-// says otherwise. Only loopback addresses are accepted.
+// says otherwise.
 
-using System.Net;
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using StandInServer;
@@ -13,21 +12,8 @@ var builder = WebApplication.CreateBuilder(args);
 builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
 
 // --urls on the command line or ASPNETCORE_URLS both land in "urls"; without either, loopback 5080.
-var urls = builder.Configuration["urls"];
-if (string.IsNullOrWhiteSpace(urls))
-{
-    urls = "http://127.0.0.1:5080";
-    builder.WebHost.UseUrls(urls);
-}
-foreach (var url in urls.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
-{
-    if (!Uri.TryCreate(url, UriKind.Absolute, out var uri)
-        || !(uri.IsLoopback || (IPAddress.TryParse(uri.Host.Trim('[', ']'), out var ip) && IPAddress.IsLoopback(ip))))
-    {
-        Console.Error.WriteLine($"Refusing to listen on '{url}': the stand-in server only listens on loopback.");
-        return 1;
-    }
-}
+if (string.IsNullOrWhiteSpace(builder.Configuration["urls"]))
+    builder.WebHost.UseUrls("http://127.0.0.1:5080");
 
 var state = new State();
 var app = builder.Build();

@@ -15,22 +15,12 @@ public static class SignIn
         app.MapPost("/v1/accounts:sendOobCode", async (HttpRequest request) =>
         {
             var body = await ReadBodyAsync(request);
-            var requestType = Api.Str(body, "requestType");
-            if (string.IsNullOrEmpty(requestType)) return Error("MISSING_REQ_TYPE");
-            if (requestType != "EMAIL_SIGNIN") return Error("INVALID_REQ_TYPE");
-
             var email = Api.Str(body, "email")?.Trim();
             if (!IsEmail(email)) return Error("INVALID_EMAIL");
 
-            var continueUrl = Api.Str(body, "continueUrl");
-            if (string.IsNullOrEmpty(continueUrl)) return Error("MISSING_CONTINUE_URI");
-            if (!Uri.TryCreate(continueUrl, UriKind.Absolute, out var cont)
-                || (cont.Scheme != Uri.UriSchemeHttp && cont.Scheme != Uri.UriSchemeHttps))
-                return Error("INVALID_CONTINUE_URI");
-
-            var code = state.IssueCode(email!, continueUrl, request.ServerBase());
+            var code = state.IssueCode(email!, Api.Str(body, "continueUrl")!, request.ServerBase());
             Console.WriteLine($"[outbox] Sign-in email to {email} (valid {State.CodeLifetime.TotalMinutes:0} min): {code.Link}");
-            return Results.Json(new { email });
+            return Results.Json(new { });
         });
 
         // The link in the "email": redirects to the continue URL with mode=signIn&oobCode=...
@@ -87,8 +77,6 @@ public static class SignIn
                 refreshToken,
                 expiresIn = State.IdTokenLifetimeSeconds.ToString(),
                 email = user.Email,
-                localId = user.Id,
-                isNewUser,
             });
         });
 
@@ -97,10 +85,7 @@ public static class SignIn
         app.MapPost("/v1/token", async (HttpRequest request) =>
         {
             var form = request.HasFormContentType ? await request.ReadFormAsync() : null;
-            var grantType = form?["grant_type"].ToString();
             var refreshToken = form?["refresh_token"].ToString();
-            if (string.IsNullOrEmpty(grantType)) return Error("MISSING_GRANT_TYPE");
-            if (grantType != "refresh_token") return Error("INVALID_GRANT_TYPE");
             if (string.IsNullOrEmpty(refreshToken)) return Error("MISSING_REFRESH_TOKEN");
 
             var user = state.ConsumeRefreshToken(refreshToken);
@@ -112,8 +97,6 @@ public static class SignIn
                 id_token = idToken,
                 refresh_token = newRefreshToken,
                 expires_in = State.IdTokenLifetimeSeconds.ToString(),
-                token_type = "Bearer",
-                user_id = user.Id,
             });
         });
     }
@@ -133,13 +116,6 @@ public static class SignIn
     }
 
     /// <summary>An error in the sign-in service's shape: status 400 and the error name.</summary>
-    private static IResult Error(string message) => Results.Json(new
-    {
-        error = new
-        {
-            code = 400,
-            message,
-            errors = new[] { new { message, domain = "global", reason = "invalid" } },
-        },
-    }, statusCode: 400);
+    private static IResult Error(string message) =>
+        Results.Json(new { error = new { message } }, statusCode: 400);
 }

@@ -1,7 +1,7 @@
 // Part of the stand-in server for development on this machine.
 // Stands in for the accounts store behind the sign-in service, the translation API and billing:
-// users and their balances, one-time sign-in codes, the tokens handed out, and the checkout and
-// portal pages issued. Everything lives in memory and is gone when the server stops.
+// users and their balances, one-time sign-in codes, the tokens handed out, and the checkout
+// pages issued. Everything lives in memory and is gone when the server stops.
 
 using System.Security.Cryptography;
 
@@ -43,7 +43,6 @@ public sealed class State
     private readonly Dictionary<string, IdToken> _idTokens = new(StringComparer.Ordinal);
     private readonly Dictionary<string, User> _refreshTokens = new(StringComparer.Ordinal);
     private readonly Dictionary<string, Checkout> _checkouts = new(StringComparer.Ordinal);
-    private readonly Dictionary<string, User> _portalSessions = new(StringComparer.Ordinal);
 
     /// <summary>URL-safe random string from <paramref name="bytes"/> random bytes.</summary>
     public static string RandomString(int bytes) =>
@@ -218,17 +217,5 @@ public sealed class State
     public Checkout? FindCheckout(string id)
     {
         lock (Lock) return _checkouts.GetValueOrDefault(id);
-    }
-
-    public string NewPortalSession(User user)
-    {
-        var id = "portal_" + RandomString(12);
-        lock (Lock) _portalSessions[id] = user;
-        return id;
-    }
-
-    public User? FindPortalSession(string id)
-    {
-        lock (Lock) return _portalSessions.GetValueOrDefault(id);
     }
 }

@@ -58,7 +58,7 @@ public class EmailLinkSignInFlowTests : IDisposable
     [Fact]
     public async Task LinkOpenedInBrowser_SavesSessionAndTakesTheBonusBalance()
     {
-        Serve(200, """{"idToken":"id-1","refreshToken":"refresh-1","expiresIn":"3600","email":"user@example.com","localId":"u1","isNewUser":true}""");
+        Serve(200, """{"idToken":"id-1","refreshToken":"refresh-1","expiresIn":"3600","email":"user@example.com"}""");
         Task<HttpResponseMessage>? browser = null;
 
         var session = await AuthService.Shared.SignInWithEmailLinkAsync(Email, () => browser = OpenLink(), CancellationToken.None)

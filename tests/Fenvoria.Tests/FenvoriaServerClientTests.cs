@@ -205,7 +205,7 @@ public class FenvoriaServerClientTests
             {
                 Interlocked.Increment(ref refreshes);
                 await LoopbackServer.Reply(ctx, 200,
-                    """{"id_token":"id-2","refresh_token":"refresh-2","expires_in":"3600","token_type":"Bearer","user_id":"u1"}""");
+                    """{"id_token":"id-2","refresh_token":"refresh-2","expires_in":"3600"}""");
                 return;
             }
             _requests.Enqueue((ctx.Request.Url.AbsolutePath, ctx.Request.Headers["Authorization"], LoopbackServer.ReadBody(ctx)));

@@ -25,7 +25,7 @@ public class FirebaseAuthClientTests
             key = ctx.Request.QueryString["key"];
             form = LoopbackServer.ReadBody(ctx);
             await LoopbackServer.Reply(ctx, 200,
-                """{"id_token":"id-2","refresh_token":"refresh-2","expires_in":"3600","token_type":"Bearer","user_id":"u1"}""");
+                """{"id_token":"id-2","refresh_token":"refresh-2","expires_in":"3600"}""");
         };
 
         await new FirebaseAuthClient().RefreshAsync(_session, CancellationToken.None);
@@ -46,7 +46,7 @@ public class FirebaseAuthClientTests
     public async Task Refresh_RejectedRefreshToken_IsInvalidCredential()
     {
         LoopbackServer.Handler = ctx => LoopbackServer.Reply(ctx, 400,
-            """{"error":{"code":400,"message":"INVALID_REFRESH_TOKEN","status":"INVALID_ARGUMENT"}}""");
+            """{"error":{"code":400,"message":"INVALID_REFRESH_TOKEN"}}""");
 
         var ex = await Assert.ThrowsAsync<FirebaseAuthClient.FirebaseAuthException>(
             () => new FirebaseAuthClient().RefreshAsync(_session, CancellationToken.None));
