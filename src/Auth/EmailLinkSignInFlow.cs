@@ -14,9 +14,10 @@ namespace Fenvoria.Auth;
 public static class EmailLinkSignInFlow
 {
     /// <summary>
-    /// Kind is "Expired", "NotFound", "Timeout", "NetworkUnavailable", "InvalidArgument" (Message
-    /// is the service's) or anything else for a generic failure. Cancelling is not one of them: it
-    /// ends the flow with OperationCanceledException.
+    /// Kind is "Expired", "NotFound" (also a used or invalid link), "Timeout", "NetworkUnavailable",
+    /// "InvalidArgument" (a rejected address; Message is empty, so the dialog shows its own text)
+    /// or anything else for a generic failure. Cancelling is not one of them: it ends the flow with
+    /// OperationCanceledException.
     /// </summary>
     public sealed class EmailLinkSignInException : Exception
     {
@@ -50,7 +51,8 @@ public static class EmailLinkSignInFlow
         }
         catch (FirebaseAuthClient.FirebaseAuthException ex)
         {
-            throw new EmailLinkSignInException(KindOf(ex.Kind), ex.Message, ex);
+            string kind = KindOf(ex.Kind);
+            throw new EmailLinkSignInException(kind, kind == "InvalidArgument" ? "" : ex.Message, ex);
         }
     }
 
@@ -58,8 +60,8 @@ public static class EmailLinkSignInFlow
     {
         "Timeout" or "NetworkUnavailable" => firebaseKind,
         "EXPIRED_OOB_CODE" => "Expired",
-        "EMAIL_NOT_FOUND" or "USER_NOT_FOUND" => "NotFound",
-        "INVALID_OOB_CODE" or "INVALID_EMAIL" => "InvalidArgument",
+        "EMAIL_NOT_FOUND" or "USER_NOT_FOUND" or "INVALID_OOB_CODE" => "NotFound",
+        "INVALID_EMAIL" => "InvalidArgument",
         _ when firebaseKind.StartsWith("MISSING_", StringComparison.Ordinal) => "InvalidArgument",
         _ => firebaseKind,
     };

@@ -505,7 +505,7 @@ public sealed class TranslationPipeline : IDisposable
         if (novelSources.Count == 0) return;
 
         // Map novel source strings back to their (source, translation) pair by
-        // exact string equality, keeping the cloud's order. Each novel source
+        // their trimmed text, keeping the cloud's order. Each novel source
         // is taken once.
         var novelSet = new System.Collections.Generic.HashSet<string>(novelSources);
         var orderedSources = new System.Collections.Generic.List<string>();

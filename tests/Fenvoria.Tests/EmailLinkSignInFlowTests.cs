@@ -75,17 +75,19 @@ public class EmailLinkSignInFlowTests : IDisposable
         await LoopbackServer.WaitUntil(() => AuthService.Shared.Balance == 300);
     }
 
-    [Fact]
-    public async Task ExpiredCode_GivesExpired()
+    [Theory]
+    [InlineData("EXPIRED_OOB_CODE", "Expired")]
+    [InlineData("INVALID_OOB_CODE", "NotFound")]
+    public async Task ExpiredOrUsedCode_GivesItsKind(string code, string kind)
     {
-        Serve(400, """{"error":{"code":400,"message":"EXPIRED_OOB_CODE"}}""");
+        Serve(400, $$$"""{"error":{"code":400,"message":"{{{code}}}"}}""");
         Task<HttpResponseMessage>? browser = null;
 
         var ex = await Assert.ThrowsAsync<EmailLinkSignInFlow.EmailLinkSignInException>(
             () => AuthService.Shared.SignInWithEmailLinkAsync(Email, () => browser = OpenLink(), CancellationToken.None)
                 .WaitAsync(TimeSpan.FromSeconds(10)));
 
-        Assert.Equal("Expired", ex.Kind);
+        Assert.Equal(kind, ex.Kind);
         await browser!;
         Assert.False(AuthService.Shared.IsSignedIn);
         Assert.Null(AuthStore.Load());
