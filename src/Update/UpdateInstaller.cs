@@ -5,6 +5,7 @@ using System.Net.Http;
 using System.Security.Cryptography;
 using Fenvoria.I18n;
 using Fenvoria.Logging;
+using Fenvoria.Settings;
 
 namespace Fenvoria.Update;
 
@@ -118,10 +119,15 @@ public static class UpdateInstaller
             var programDir = Path.TrimEndingDirectorySeparator(AppContext.BaseDirectory);
             var program = Environment.ProcessPath ?? Path.Combine(programDir, "Fenvoria.exe");
             Log.Info($"UpdateInstaller: installing {manifest.Version} into {programDir} after process {Environment.ProcessId} exits");
+            // In the installed mode the program folder is not writable, so the script runs elevated;
+            // a declined prompt throws here.
+            var elevate = !AppPaths.IsPortable;
             // cmd /c strips the outer pair of quotes, leaving the quoted script path and arguments.
             Process.Start(new ProcessStartInfo("cmd.exe", $"/c \"\"{scriptPath}\" {Environment.ProcessId} \"{programDir}\" \"{program}\"\"")
             {
-                UseShellExecute = false,
+                UseShellExecute = elevate,
+                Verb = elevate ? "runas" : "",
+                WindowStyle = ProcessWindowStyle.Hidden,
                 CreateNoWindow = true,
             });
         }
