@@ -46,6 +46,7 @@ public partial class HomeWindow : Window
         AppAudioLangCombo.ItemsSource = Array.ConvertAll(ConversationSourceDialog.Languages, l => l.Item1);
         AppAudioLangCombo.SelectedIndex = Array.FindIndex(ConversationSourceDialog.Languages,
             l => string.Equals(l.Item2, AppSettings.Shared.AppAudioTargetLanguage, StringComparison.OrdinalIgnoreCase));
+        AppAudioVolumeSlider.Value = AppSettings.Shared.AppAudioVolume;
         MonitorCheck.IsChecked = Host.Conversation.MonitorEnabled;
 
         AuthService.Shared.Changed += OnAuthChanged;
@@ -266,6 +267,12 @@ public partial class HomeWindow : Window
     {
         var idx = AppAudioLangCombo.SelectedIndex;
         if (idx >= 0) AppSettings.Shared.AppAudioTargetLanguage = ConversationSourceDialog.Languages[idx].Item2;
+    }
+
+    private void AppAudioVolume_Changed(object sender, RoutedPropertyChangedEventArgs<double> e)
+    {
+        AppSettings.Shared.AppAudioVolume = e.NewValue;
+        if (_appAudio is not null) _appAudio.TranslationVolume = (float)e.NewValue;
     }
 
     private void RefreshAppAudio()
