@@ -80,7 +80,7 @@ public static class SignIn
             });
         });
 
-        // Token refresh: form-encoded grant_type=refresh_token&refresh_token=...; the refresh
+        // Token refresh: form-encoded refresh_token=...; the refresh
         // token is rotated (the old one stops working).
         app.MapPost("/v1/token", async (HttpRequest request) =>
         {
