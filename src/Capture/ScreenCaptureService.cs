@@ -105,10 +105,11 @@ public sealed class ScreenCaptureService : IDisposable
     {
         int x = Math.Max(0, rect.Left);
         int y = Math.Max(0, rect.Top);
-        // The crop is clamped to the frame edge. For example, a 1920-wide frame with Left=1800 and
-        // Width=300 gives w = min(120, 300) = 120.
-        int w = Math.Min(source.Width - x, rect.Width);
-        int h = Math.Min(source.Height - y, rect.Height);
+        // The crop is clamped to the frame edges. For example, a 1920-wide frame with Left=1800 and
+        // Width=300 gives w = min(1920, 2100) - 1800 = 120, and Left=-100 with Width=300 gives
+        // w = 200 from x = 0.
+        int w = Math.Min(source.Width, rect.Right) - x;
+        int h = Math.Min(source.Height, rect.Bottom) - y;
         if (w <= 0 || h <= 0)
             throw new InvalidOperationException("Crop rect lies outside the captured monitor frame.");
 
