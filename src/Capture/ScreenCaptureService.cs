@@ -136,8 +136,8 @@ internal sealed partial class CaptureSession : IDisposable
     private readonly Windows.Graphics.Capture.Direct3D11CaptureFramePool _framePool;
     private readonly Windows.Graphics.Capture.GraphicsCaptureSession _captureSession;
 
-    // Single-frame synchronizer: the next FrameArrived completes it; the next grab arms a new one.
-    private TaskCompletionSource<Windows.Graphics.Capture.Direct3D11CaptureFrame>? _pending;
+    // Frame waiters in arrival order: each FrameArrived completes the oldest one still waiting.
+    private readonly Queue<TaskCompletionSource<Windows.Graphics.Capture.Direct3D11CaptureFrame>> _pending = new();
     private readonly object _pendingLock = new();
     private bool _disposed;
 
@@ -241,8 +241,8 @@ internal sealed partial class CaptureSession : IDisposable
             tcs = new TaskCompletionSource<Windows.Graphics.Capture.Direct3D11CaptureFrame>(
                 TaskCreationOptions.RunContinuationsAsynchronously);
             // Arming happens under the same lock Dispose uses. Once Dispose has run, no new waiter
-            // can be armed.
-            _pending = tcs;
+            // can be armed. An earlier waiter still queued keeps its place.
+            _pending.Enqueue(tcs);
         }
         return WaitAndConvertAsync(tcs, ct);
     }
@@ -266,9 +266,8 @@ internal sealed partial class CaptureSession : IDisposable
         lock (_pendingLock)
         {
             // The waiter is taken before the frame is pulled, so each armed wait receives at most
-            // one frame.
-            tcs = _pending;
-            _pending = null;
+            // one frame. Waiters already cancelled are passed over.
+            while (_pending.TryDequeue(out tcs) && tcs.Task.IsCompleted) { }
         }
         // Every frame pulled here is either handed to a waiter or disposed, so pool buffers are
         // always returned.
@@ -343,8 +342,8 @@ internal sealed partial class CaptureSession : IDisposable
             if (_disposed) return;
             _disposed = true;
             // Any caller still waiting sees cancellation rather than hanging forever.
-            _pending?.TrySetCanceled();
-            _pending = null;
+            foreach (var waiter in _pending) waiter.TrySetCanceled();
+            _pending.Clear();
         }
         // The handler is removed before the pool is disposed. Each step is isolated so one failure
         // does not skip the rest.
