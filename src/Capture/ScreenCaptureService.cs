@@ -350,6 +350,7 @@ internal sealed partial class CaptureSession : IDisposable
         try { _framePool.FrameArrived -= OnFrameArrived; } catch { }
         try { _captureSession.Dispose(); } catch { }
         try { _framePool.Dispose(); } catch { }
+        try { _winrtDevice.Dispose(); } catch { }
         try { _context.Dispose(); } catch { }
         try { _device.Dispose(); } catch { }
     }
