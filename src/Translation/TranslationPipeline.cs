@@ -425,7 +425,9 @@ public sealed class TranslationPipeline : IDisposable
         SKBitmap image;
         try
         {
-            image = await _capture.CaptureAsync(captureRect).ConfigureAwait(false);
+            // The await resumes on the UI thread, where the burst tick and Clear also touch the seq
+            // counter.
+            image = await _capture.CaptureAsync(captureRect).ConfigureAwait(true);
         }
         catch (Exception ex)
         {
@@ -547,8 +549,7 @@ public sealed class TranslationPipeline : IDisposable
             LocalizationManager.Instance.LookupString("Error_BatchFailed_Inline_Format"),
             mapping.Title,
             mapping.Message);
-        // Store updates go through the dispatcher because callers may reach this method off the UI
-        // thread.
+        // Store updates go through the dispatcher, so this method may be called from any thread.
         var loadIds = await Application.Current.Dispatcher.InvokeAsync(
             () => OutputController.Store.AppendPlaceholders(new[] { inline }));
         await Application.Current.Dispatcher.InvokeAsync(() =>
