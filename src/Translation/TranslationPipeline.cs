@@ -456,6 +456,8 @@ public sealed class TranslationPipeline : IDisposable
         // A failed burst call stops the burst on arrival, as ErrorOccurred does for text calls, so a
         // failing burst (e.g. balance exhausted) stops instead of firing every interval.
         if (fromBurst && !ok) StopBurst();
+        // A result from a call submitted before a Clear lies below the cursor and is never applied.
+        if (seq < _imgApplyCursor) return;
         _imgReorder[seq] = (fromBurst, ok, pairs);
         while (_imgReorder.TryGetValue(_imgApplyCursor, out var entry))
         {
