@@ -59,6 +59,7 @@ public sealed class TranslationWorker : IDisposable
                 finally { _concurrencyGate.Release(); }
             }
             catch (OperationCanceledException) { /* cancelled */ }
+            catch (ObjectDisposedException) { /* the gate was disposed with the worker */ }
             finally
             {
                 // Disposed on every path, including a cancel before the call began, because the
@@ -120,6 +121,7 @@ public sealed class TranslationWorker : IDisposable
                 finally { _concurrencyGate.Release(); }
             }
             catch (OperationCanceledException) { /* cancelled */ }
+            catch (ObjectDisposedException) { /* the gate was disposed with the worker */ }
             finally
             {
                 var after = Interlocked.Decrement(ref _activeTaskCount);
