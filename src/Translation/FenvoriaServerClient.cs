@@ -821,6 +821,7 @@ namespace Fenvoria.Translation
             finally
             {
                 doc?.Dispose();
+                resp.Dispose();
             }
         }
 
