@@ -247,7 +247,11 @@ public sealed class AppSettings : INotifyPropertyChanged
         }
     }
 
-    private bool _opacityResetApplied;
+    /// <summary>
+    /// True for a store built from defaults (no file or an unreadable one): it holds no legacy
+    /// opacity, so the migration must not reset the user's opacity on the next load.
+    /// </summary>
+    private bool _opacityResetApplied = true;
 
     /// <summary>
     /// Only the loader changes this. It has to reach the file for the migration to be skipped on
