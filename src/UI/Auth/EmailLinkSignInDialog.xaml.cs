@@ -103,8 +103,10 @@ public partial class EmailLinkSignInDialog : Window
         }
         catch (OperationCanceledException)
         {
-            // User cancelled (closed window or pressed Cancel during waiting)
-            // or the 5-minute timeout elapsed.
+            // User cancelled (closed window or pressed Cancel during waiting): the window is gone.
+            // Otherwise the 5-minute timeout elapsed, shown like any other failure.
+            if (IsVisible)
+                ShowError(I18n.LocalizationManager.Instance.LookupString("EmailLinkDialog_Error_Timeout"));
         }
         catch (EmailLinkSignInFlow.EmailLinkSignInException ex)
         {
