@@ -88,11 +88,12 @@ public partial class UpdateDialog : Window
                 break;
         }
 
-        // The link shows only when an update exists and the manifest gives a non-empty notes URL.
-        if (_service.HasUpdate && latest?.ReleaseNotesUrl is { Length: > 0 } url)
+        // The link shows only when an update exists and the manifest gives an absolute notes URL.
+        if (_service.HasUpdate && latest?.ReleaseNotesUrl is { Length: > 0 } url
+            && Uri.TryCreate(url, UriKind.Absolute, out var notesUri))
         {
             ReleaseNotesPanel.Visibility = Visibility.Visible;
-            ReleaseNotesLink.NavigateUri = new Uri(latest.ReleaseNotesUrl);
+            ReleaseNotesLink.NavigateUri = notesUri;
         }
         else
         {
