@@ -72,9 +72,11 @@ namespace Fenvoria.UI.Components.Arc
             var p = Math.Min(1.0, Math.Max(0.0, Progress));
             if (p > 0)
             {
-                // The dash lengths are in units of stroke thickness, and 100 is a nominal scale
-                // for the arc. At p = 0.3 the pattern is {30, 70.001}. The extra 0.001 keeps the
-                // gap above zero at p = 1.
+                // The dash lengths are in units of stroke thickness (2), scaled to the arc's length:
+                // x = w·t and the bow is 2t(1-t)·c with c = h·(1 + 0.7), the crestLift above. The
+                // dash covers p of the arc; the extra 0.001 keeps the gap above zero at p = 1.
+                double w = ActualWidth, c = ActualHeight * 1.7;
+                var len = (Math.Sqrt(w * w + 4 * c * c) / 2 + w * w / (4 * c) * Math.Asinh(2 * c / w)) / 2;
                 _fill = new Path
                 {
                     Data = geom,
@@ -82,7 +84,7 @@ namespace Fenvoria.UI.Components.Arc
                     StrokeThickness = 2,
                     StrokeStartLineCap = PenLineCap.Round,
                     StrokeEndLineCap = PenLineCap.Round,
-                    StrokeDashArray = new DoubleCollection { 100 * p, 100 * (1 - p) + 0.001 },
+                    StrokeDashArray = new DoubleCollection { len * p, len * (1 - p) + 0.001 },
                     StrokeDashCap = PenLineCap.Round
                 };
                 _canvas.Children.Add(_fill);
