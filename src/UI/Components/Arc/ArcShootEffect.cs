@@ -27,10 +27,11 @@ namespace Fenvoria.UI.Components.Arc
 
             var dx = dst.X - src.X;
             var dy = dst.Y - src.Y;
-            // Minimums keep the arc visible when the two points are close. With dx = 5 and dy = 0,
-            // the arc is 20 wide and 24 tall.
-            var arcW = Math.Max(20.0, Math.Abs(dx));
-            var arcH = Math.Max(8.0, Math.Abs(dy) + 24.0);
+            // The arc spans the distance between the points and is turned toward the destination
+            // below. The minimum keeps it visible when the points are close: with dx = 5 and
+            // dy = 0, the arc is 20 wide and 24 tall.
+            var arcW = Math.Max(20.0, Math.Sqrt(dx * dx + dy * dy));
+            var arcH = 24.0;
 
             var path = new Path
             {
@@ -49,17 +50,21 @@ namespace Fenvoria.UI.Components.Arc
             // The arc starts at the bottom-left of its box, so the box is lifted by its full
             // height to put the start point on the source.
             Canvas.SetTop(path, src.Y - arcH);
+            // Turned about the start point so the end lands on the destination.
+            path.RenderTransform = new RotateTransform(Math.Atan2(dy, dx) * 180 / Math.PI, 0, arcH);
 
             // Overlay layer — find or create one anchored to the content's coordinate system.
             var overlay = EnsureOverlay(content);
             overlay.Children.Add(path);
 
             // Animation: fade in at source → sail along the Path → fade out at destination.
-            var fadeIn = new DoubleAnimation(0, 1, new Duration(TimeSpan.FromMilliseconds(60)));
+            // The timings below are for the default 320 ms; a given duration scales them all.
+            var k = duration is { HasTimeSpan: true } d ? d.TimeSpan.TotalMilliseconds / 320.0 : 1.0;
+            var fadeIn = new DoubleAnimation(0, 1, new Duration(TimeSpan.FromMilliseconds(60 * k)));
             // The three opacity animations share one property and run back to back: fade in over
             // 0–60 ms, hold over 60–180 ms, fade out over 180–320 ms.
-            var holdOpacity = new DoubleAnimation(1, 1, new Duration(TimeSpan.FromMilliseconds(120))) { BeginTime = TimeSpan.FromMilliseconds(60) };
-            var fadeOut = new DoubleAnimation(1, 0, new Duration(TimeSpan.FromMilliseconds(140))) { BeginTime = TimeSpan.FromMilliseconds(180) };
+            var holdOpacity = new DoubleAnimation(1, 1, new Duration(TimeSpan.FromMilliseconds(120 * k))) { BeginTime = TimeSpan.FromMilliseconds(60 * k) };
+            var fadeOut = new DoubleAnimation(1, 0, new Duration(TimeSpan.FromMilliseconds(140 * k))) { BeginTime = TimeSpan.FromMilliseconds(180 * k) };
 
             // Stroke-dash-offset slides a glow along the curve.
             path.StrokeDashArray = new DoubleCollection { 50, 50 };
@@ -69,7 +74,7 @@ namespace Fenvoria.UI.Components.Arc
             {
                 From = -50,
                 To = 0,
-                Duration = new Duration(TimeSpan.FromMilliseconds(180))
+                Duration = new Duration(TimeSpan.FromMilliseconds(180 * k))
             };
 
             var sb = new Storyboard();
