@@ -86,17 +86,21 @@ public class ShootingStar : Border
         set => SetValue(DelaySecondsProperty, value);
     }
 
+    private Storyboard? _storyboard;
+
     public ShootingStar()
     {
         Height = 1.6;
         Opacity = 0;
         IsHitTestVisible = false;
         Loaded += OnLoaded;
+        // The storyboard repeats forever, so it is stopped on unload; a later Loaded starts a new one.
+        Unloaded += (_, _) => { _storyboard?.Stop(this); _storyboard = null; };
     }
 
     /// <summary>
     /// Every property is read once here, so changes made after Loaded have no effect. A later
-    /// Loaded, such as re-parenting, builds and starts a second storyboard.
+    /// Loaded, such as re-parenting, builds and starts a new storyboard.
     /// </summary>
     private void OnLoaded(object sender, RoutedEventArgs e)
     {
@@ -172,7 +176,9 @@ public class ShootingStar : Border
         Storyboard.SetTargetProperty(topAnim, new PropertyPath("(Canvas.Top)"));
         sb.Children.Add(topAnim);
 
-        // Canvas.Left/Top animations only have an effect when the parent is a Canvas.
-        sb.Begin(this);
+        // Canvas.Left/Top animations only have an effect when the parent is a Canvas. It is begun
+        // as controllable, so that Stop(this) on unload can halt it.
+        _storyboard = sb;
+        sb.Begin(this, true);
     }
 }
