@@ -65,7 +65,7 @@ public static class TourController
 
         _activeSpotlight = spotlight;
         // The steps are copied so later changes to the caller's list don't affect a running tour.
-        _activeSteps = new List<TourStep>(steps);
+        var activeSteps = _activeSteps = new List<TourStep>(steps);
         _activeIndex = 0;
         _hostWindow = window;
         _onCompletedOrSkipped = onCompletedOrSkipped;
@@ -74,7 +74,7 @@ public static class TourController
         // laid out. The first step's OnPrimaryAction is not invoked here.
         spotlight.Loaded += (_, _) => spotlight.Dispatcher.BeginInvoke(new System.Action(() =>
         {
-            spotlight.ShowStep(steps[0], 1, steps.Count);
+            spotlight.ShowStep(activeSteps[0], 1, activeSteps.Count);
         }));
     }
 
