@@ -66,7 +66,9 @@ public partial class RegionMaskEditor : Window
 
     private void Fill_MouseMove(object sender, MouseEventArgs e)
     {
-        // A null start means no drag is active, so plain hover moves are ignored.
+        // A null start means no drag is active, so plain hover moves are ignored. A released button
+        // ends a drag whose MouseUp was lost with the capture.
+        if (e.LeftButton != MouseButtonState.Pressed) _moveStartScreen = null;
         if (_moveStartScreen is not { } start) return;
         var now = PointToScreen(e.GetPosition(this));
         int dx = (int)Math.Round(now.X - start.X);
@@ -104,6 +106,7 @@ public partial class RegionMaskEditor : Window
 
     private void Grip_MouseMove(object sender, MouseEventArgs e)
     {
+        if (e.LeftButton != MouseButtonState.Pressed) _resizeStartScreen = null;
         if (_resizeStartScreen is not { } start) return;
         var now = PointToScreen(e.GetPosition(this));
         int dx = (int)Math.Round(now.X - start.X);
