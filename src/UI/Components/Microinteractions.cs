@@ -86,6 +86,9 @@ namespace Fenvoria.UI.Components
             dot.BeginAnimation(UIElement.OpacityProperty, fade);
         }
 
+        /// <summary>Each glow copy on a strip maps to the effect it replaced.</summary>
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Effect, Effect?> ArcLightPrev = new();
+
         /// <summary>Re-ignite the active content strip's drop shadow on page change.</summary>
         public static void PageSwitchArcLight(FrameworkElement strip)
         {
@@ -96,6 +99,9 @@ namespace Fenvoria.UI.Components
             // The clone is animated so other users of the resource are left untouched.
             var copy = src.Clone();
             var prev = strip.Effect;
+            // A call while an earlier glow still runs keeps the effect that glow replaced.
+            if (prev is not null && ArcLightPrev.TryGetValue(prev, out var original)) prev = original;
+            ArcLightPrev.Add(copy, prev);
             strip.Effect = copy;
 
             // BeginTime holds the full glow for 80ms before it eases down to 0.55 opacity.
