@@ -138,6 +138,9 @@ public sealed class HotkeyCombo : IEquatable<HotkeyCombo>
                 // key's *current* printed face). If the OS can't name the code, fall
                 // back to the raw hex form.
                 uint scanCode = MapVirtualKey(vk, MAPVK_VK_TO_VSC) << 16;
+                // PageUp, PageDown, End, Home, Insert and Delete share scan codes with the numpad
+                // keys; the extended-key bit (24) names the real key.
+                if (vk is >= 0x21 and <= 0x24 or 0x2D or 0x2E) scanCode |= 1u << 24;
                 var buf = new StringBuilder(64);
                 int n = GetKeyNameText((int)scanCode, buf, buf.Capacity);
                 // A result of 0 means the key has no name, and then the hex form is used, for
