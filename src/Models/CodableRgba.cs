@@ -64,10 +64,10 @@ public sealed class CodableRgba : IEquatable<CodableRgba>
 
     public override bool Equals(object? obj) => obj is CodableRgba other && Equals(other);
     /// <summary>
-    /// This hashes the exact values while Equals uses a tolerance, so two colours can be equal yet
-    /// have different hashes.
+    /// Equals uses a tolerance, and no hash of the values keeps every pair of equal colours on one
+    /// hash, so all colours share one.
     /// </summary>
-    public override int GetHashCode() => HashCode.Combine(R, G, B, A);
+    public override int GetHashCode() => 0;
 
     private static double Clamp01(double v) => v < 0 ? 0 : (v > 1 ? 1 : v);
 }

@@ -39,6 +39,7 @@ public sealed class OutputStyle : IEquatable<OutputStyle>
         && Math.Abs(FontSize - other.FontSize) < 1e-4;
 
     public override bool Equals(object? obj) => obj is OutputStyle other && Equals(other);
+    // The width and font size compare with a tolerance, so only the colours are hashed.
     public override int GetHashCode() => HashCode.Combine(
-        BorderColor, BorderWidth, BackgroundColor, FontColor, FontSize);
+        BorderColor, BackgroundColor, FontColor);
 }
