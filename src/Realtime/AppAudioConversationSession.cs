@@ -82,7 +82,8 @@ public sealed class AppAudioConversationSession : IDisposable
         _live.Ready += OnLiveReady;
         _live.TranslatedAudio += OnTranslatedAudio;
         _live.Failed += reason => FailAndStop(reason);
-        _live.Closed += () => EndOnce();
+        // The live session closing on its own ends this session too; StopAsync raises Ended.
+        _live.Closed += () => { _ = StopAsync(); };
         // Surface the brief drop / resume so the UI can show "Reconnecting…".
         _live.Reconnecting += () => { try { Reconnecting?.Invoke(); } catch { } };
         _live.Resumed += () => { try { Resumed?.Invoke(); } catch { } };

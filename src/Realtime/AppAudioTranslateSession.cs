@@ -82,7 +82,8 @@ public sealed class AppAudioTranslateSession : IDisposable
         _live.SubtitleDelta += t => SubtitleDelta?.Invoke(t);
         _live.SubtitleFinalized += t => SubtitleFinalized?.Invoke(t);
         _live.Failed += reason => FailAndStop(reason);
-        _live.Closed += () => EndOnce();
+        // The live session closing on its own ends this session too; StopAsync raises Ended.
+        _live.Closed += () => { _ = StopAsync(); };
         // Subscriber exceptions are swallowed so they never reach the live session or capture.
         _live.Reconnecting += () => { try { Reconnecting?.Invoke(); } catch { } };
         _live.Resumed += () => { try { Resumed?.Invoke(); } catch { } };
