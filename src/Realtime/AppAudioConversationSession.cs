@@ -122,11 +122,15 @@ public sealed class AppAudioConversationSession : IDisposable
     {
         // Ready may arrive after a stop has already cleared the components. In that case nothing
         // is started.
-        if (!IsActive || _cap == null) return;
+        var cap = _cap;
+        if (!IsActive || cap == null) return;
         // The output is checked before the mic is opened, so a missing virtual sink never leaves
         // the microphone capturing.
         if (_out == null || !_out.Start()) { FailAndStop("virtual_mic_unavailable"); return; }
-        if (!await _cap.StartAsync(_micDeviceId).ConfigureAwait(false)) { FailAndStop("mic_unavailable"); return; }
+        if (!await cap.StartAsync(_micDeviceId).ConfigureAwait(false)) { FailAndStop("mic_unavailable"); return; }
+        // A stop during the start has already torn the session down: the capture it opened is
+        // released and neither the detect timer nor Started follows.
+        if (!IsActive) { cap.Dispose(); return; }
         Volatile.Write(ref _started, 1);
         // Started reached → clear the startup watchdog.
         DisposeStartWatchdog();

@@ -123,7 +123,8 @@ public sealed class AppAudioTranslateSession : IDisposable
 
     private async void OnLiveReady()
     {
-        if (!IsActive || _cap == null) return;
+        var cap = _cap;
+        if (!IsActive || cap == null) return;
         // Playback is checked before capture starts, so audio is never captured without an output
         // for the translation.
         if (_player == null || !_player.Start())
@@ -131,18 +132,21 @@ public sealed class AppAudioTranslateSession : IDisposable
             FailAndStop("app_audio_output_error");
             return;
         }
-        if (!await _cap.StartAsync(_processId).ConfigureAwait(false))
+        if (!await cap.StartAsync(_processId).ConfigureAwait(false))
         {
             FailAndStop("app_audio_unavailable");
             return;
         }
+        // A stop during the start has already torn the session down: the capture it opened is
+        // released and Started is not raised.
+        if (!IsActive) { cap.Dispose(); return; }
         // Set before the watchdog is disposed, so a callback already running sees it and does not
         // fail the session.
         Volatile.Write(ref _started, 1);
         DisposeStartWatchdog();
         Log.Info(
             $"AppAudioTranslateSession: capture streaming " +
-            $"(system={_cap.IsSystemLoopback})");
+            $"(system={cap.IsSystemLoopback})");
         Started?.Invoke();
     }
 
