@@ -71,8 +71,11 @@ public sealed class AppAudioConversationSession : IDisposable
         // Only the first caller moves _active from 0 to 1; any later call returns at once and does
         // not rebuild the components while a session is running.
         if (Interlocked.CompareExchange(ref _active, 1, 0) != 0) return;
-        // Reset for each start so that Ended can be raised again for this run.
+        // Reset for each start so that Ended can be raised again for this run, and the startup
+        // watchdog and the no-output latch watch this run afresh.
         _ended = false;
+        Volatile.Write(ref _started, 0);
+        Volatile.Write(ref _noOutFired, 0);
         _cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
 
         _live = new AppAudioRealtimeSession(_targetLanguageIso, subtitlesEnabled: false); // playback via the virtual sink only

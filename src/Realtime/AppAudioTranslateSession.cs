@@ -69,8 +69,9 @@ public sealed class AppAudioTranslateSession : IDisposable
         // Only the first call while inactive proceeds; a repeat call during a running session
         // returns without effect.
         if (Interlocked.CompareExchange(ref _active, 1, 0) != 0) return;
-        // Reset so a restarted session can raise Ended again.
+        // Reset so a restarted session can raise Ended again and its startup watchdog can fire.
         _ended = false;
+        Volatile.Write(ref _started, 0);
         _cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
 
         _live = new AppAudioRealtimeSession(_targetLanguageIso, _subtitles);
