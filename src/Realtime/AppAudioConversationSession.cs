@@ -76,6 +76,8 @@ public sealed class AppAudioConversationSession : IDisposable
         _ended = false;
         Volatile.Write(ref _started, 0);
         Volatile.Write(ref _noOutFired, 0);
+        // The previous run's source, cancelled by its stop, is released before it is replaced.
+        _cts?.Dispose();
         _cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
 
         _live = new AppAudioRealtimeSession(_targetLanguageIso, subtitlesEnabled: false); // playback via the virtual sink only

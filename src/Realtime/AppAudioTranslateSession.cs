@@ -72,6 +72,8 @@ public sealed class AppAudioTranslateSession : IDisposable
         // Reset so a restarted session can raise Ended again and its startup watchdog can fire.
         _ended = false;
         Volatile.Write(ref _started, 0);
+        // The previous run's source, cancelled by its stop, is released before it is replaced.
+        _cts?.Dispose();
         _cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
 
         _live = new AppAudioRealtimeSession(_targetLanguageIso, _subtitles);
