@@ -304,15 +304,15 @@ public sealed class ConversationController : IDisposable
                 LocalizationManager.Instance.LookupString("Conversation_NoOutput_Body"), null));
         session.OutputLevel += lvl => OnUi(() => { try { OutputLevel?.Invoke(lvl); } catch { } });
         session.Failed += reason => OnUi(() => MapFailureToToast(reason));
-        // Ended can arrive after a newer session has replaced this one; only the session still
-        // held in _session is disposed and reported as stopped, so a late Ended from an old
-        // session never clears the current one.
+        // Ended can arrive after a newer session has replaced this one; every ended session is
+        // disposed, but only the one still held in _session stops the metrics and is reported as
+        // stopped, so a late Ended from an old session never clears the current one.
         session.Ended += () => OnUi(() =>
         {
-            _metrics.Stop();
+            session.Dispose();
             if (ReferenceEquals(_session, session))
             {
-                session.Dispose();
+                _metrics.Stop();
                 _session = null;
                 RunningChanged?.Invoke(false);
             }
