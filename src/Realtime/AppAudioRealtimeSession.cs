@@ -428,9 +428,8 @@ public sealed class AppAudioRealtimeSession : IDisposable
             case "error":
                 var payload = root.TryGetProperty("error", out var ep) ? ep.GetRawText() : root.GetRawText();
                 Log.Warn("AppAudioRealtimeSession server error: " + payload);
-                // Failed is raised here directly and then again by MarkDead with the same reason
-                // on its first call.
-                Failed?.Invoke("server_error");
+                // MarkDead raises Failed once, guarded, so a throwing handler cannot turn the
+                // terminal error into a reconnect.
                 MarkDead("server_error");
                 return EndReason.Terminal;
 
