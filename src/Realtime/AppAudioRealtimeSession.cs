@@ -156,8 +156,11 @@ public sealed class AppAudioRealtimeSession : IDisposable
             }
 
             // Publishing the new socket here switches the drain loop and SendRawAsync to it; until
-            // then they still see the previous, non-open socket and skip their sends.
+            // then they still see the previous, non-open socket and skip their sends. The previous
+            // socket has ended and is disposed once replaced.
+            var previous = _ws;
             _ws = ws; // expose to SendAudioAsync/StopAsync
+            try { previous.Dispose(); } catch { }
 
             if (!_ready)
                 Log.Info($"AppAudioRealtimeSession: connected (target={_targetLang}, subtitles={_subtitles})");
