@@ -55,6 +55,7 @@ public sealed class ConversationMicCapture : IDisposable
     private MMDevice? _device;
     private MMDeviceEnumerator? _enumerator;
     private System.Threading.Timer? _watchdog;
+    private Task<bool>? _opening;
     private long _totalBytesCaptured;
     private int _emittedChunks;
 
@@ -98,13 +99,18 @@ public sealed class ConversationMicCapture : IDisposable
                     capEx.Message);
             }
 
-            // The lock only guards the reset and the already-running check; two overlapping calls
-            // can both pass it before either publishes a recorder, because the open happens
-            // outside the lock.
+            // The open happens outside the lock; a call that overlaps one still opening joins it
+            // below instead of opening a second recorder.
+            Task<bool> open;
             lock (_lifecycleLock)
             {
-                // Already running: report success.
-                if (_recorder != null) return true;
+                // Already running: report success. A recorder that stopped on its own (device
+                // removed) is released instead, so this start opens a new one.
+                if (_recorder != null)
+                {
+                    if (IsCapturing) return true;
+                    Stop();
+                }
                 // Clearing _stopped re-arms Stop so a capture started after an earlier Stop can be
                 // torn down again.
                 _stopRequested = false;
@@ -114,10 +120,13 @@ public sealed class ConversationMicCapture : IDisposable
                 _accumLen = 0;
                 Interlocked.Exchange(ref _totalBytesCaptured, 0L);
                 _emittedChunks = 0;
+                // WasapiRecorder setup/start is synchronous; keep it off the UI thread.
+                open = _opening is { IsCompleted: false }
+                    ? _opening
+                    : _opening = Task.Run(() => OpenAndStart(deviceId));
             }
 
-            // WasapiRecorder setup/start is synchronous; keep it off the UI thread.
-            return await Task.Run(() => OpenAndStart(deviceId)).ConfigureAwait(false);
+            return await open.ConfigureAwait(false);
         }
         catch (Exception ex)
         {
@@ -209,20 +218,29 @@ public sealed class ConversationMicCapture : IDisposable
             recorder.StartRecording();
 
             // Publish recorder + enumeration handles only after StartRecording
-            // succeeds.
+            // succeeds. A Stop that ran during the open found no recorder; it is re-armed here and
+            // run again below so this recorder is released.
+            bool stoppedDuringOpen;
             lock (_lifecycleLock)
             {
                 _enumerator = enumerator;
                 _device = device;
                 _recorder = recorder;
+                stoppedDuringOpen = _stopRequested;
+                if (stoppedDuringOpen) _stopped = false;
+                else Volatile.Write(ref _capturing, 1);
             }
             // Nulling the locals hands ownership to the fields, so the catch below cannot dispose
             // handles that Stop now owns.
             enumerator = null;
             device = null;
             recorder = null;
+            if (stoppedDuringOpen)
+            {
+                Stop();
+                return false;
+            }
 
-            Volatile.Write(ref _capturing, 1);
             Log.Info(
                 $"ConversationMicCapture: started — {matchedDeviceName} " +
                 $"({TargetSampleRate / 1000}k mono, NAudio shared-mode)");
