@@ -42,6 +42,7 @@ namespace Fenvoria.Realtime
         private int _accumLen;
 
         private Timer? _watchdog;
+        private Task<bool>? _opening;
         private long _totalBytesCaptured;
         private int _emittedChunks;
 
@@ -129,11 +130,17 @@ namespace Fenvoria.Realtime
             }
             catch (Exception ex) { Log.Warn($"MicCapture: capability check failed: {ex.Message}"); }
 
+            Task<bool> open;
             lock (_lifecycleLock)
             {
                 // If a recorder is already open, the call reports success without reopening or
-                // resetting any counters.
-                if (_recorder is not null) return true;
+                // resetting any counters. One that stopped on its own (device removed) is released
+                // instead, so this start opens a new one.
+                if (_recorder is not null)
+                {
+                    if (IsCapturing) return true;
+                    Stop();
+                }
                 // Counters and the accumulator are reset under the lock before the device is
                 // opened, so audio from the new session starts from an empty chunk.
                 _stopRequested = false;
@@ -141,14 +148,18 @@ namespace Fenvoria.Realtime
                 _accumLen = 0;
                 _totalBytesCaptured = 0;
                 _emittedChunks = 0;
+                // Opening runs on the thread pool because the COM device calls block. A call that
+                // overlaps one still opening joins it instead of opening a second recorder.
+                open = _opening is { IsCompleted: false }
+                    ? _opening
+                    : _opening = Task.Run(() => OpenAndStart(deviceId));
             }
 
             try
             {
-                // Opening runs on the thread pool because the COM device calls block. Anything
-                // that escapes OpenAndStart is reported as audio_start_error, and the instance is
-                // disposed.
-                return await Task.Run(() => OpenAndStart(deviceId)).ConfigureAwait(false);
+                // Anything that escapes OpenAndStart is reported as audio_start_error, and the
+                // instance is disposed.
+                return await open.ConfigureAwait(false);
             }
             catch (Exception e)
             {
@@ -233,6 +244,9 @@ namespace Fenvoria.Realtime
                 recorder.RecordingStopped += OnRecordingStopped;
                 recorder.StartRecording();
 
+                // A Stop that ran during the open found no recorder; it is re-armed here and run
+                // again below so this recorder is released.
+                bool stoppedDuringOpen;
                 lock (_lifecycleLock)
                 {
                     _enumerator = enumerator;
@@ -244,11 +258,18 @@ namespace Fenvoria.Realtime
                     enumerator = null;
                     device = null;
                     recorder = null;
+                    stoppedDuringOpen = _stopRequested;
+                    // The capture flag is set only after the recorder is running and stored in
+                    // the fields.
+                    if (stoppedDuringOpen) _stopped = false;
+                    else Volatile.Write(ref _capturing, 1);
+                }
+                if (stoppedDuringOpen)
+                {
+                    Stop();
+                    return false;
                 }
 
-                // The capture flag is set only after the recorder is running and stored in the
-                // fields.
-                Volatile.Write(ref _capturing, 1);
                 Log.Info("MicCapture: started (16k mono)");
 
                 // Diagnostic line: record shared-mode routing for debugging.
