@@ -61,7 +61,7 @@ namespace Fenvoria.Realtime
         private int _running;          // Interlocked: 0/1 (read by public IsCapturing)
         /// <summary>
         /// Only the pump thread touches this while it runs; Stop reads it through FlushAccum only
-        /// after the join.
+        /// once the join sees the pump exit.
         /// </summary>
         private int _accumLen;         // pump-thread only (not interlocked)
         private readonly byte[] _accum = new byte[ChunkBytes];
@@ -343,12 +343,13 @@ namespace Fenvoria.Realtime
                     0,           // hnsPeriodicity: 0 for shared mode
                     ref fmt, nint.Zero);
 
-                // The early returns from here on leave _client (and later _evt) set, so a later
-                // Start returns true at once; Stop or Dispose clears them.
+                // The early returns from here on release _client (and later _evt), so a later
+                // Start activates again instead of returning true at once.
                 if (hr < 0)
                 {
                     Log.Warn($"ProcessLoopbackCapture: Initialize hr=0x{hr:X8}");
                     Failed?.Invoke("app_audio_unavailable");
+                    SafeTeardown();
                     return false;
                 }
 
@@ -361,6 +362,7 @@ namespace Fenvoria.Realtime
                 {
                     Log.Warn($"ProcessLoopbackCapture: SetEventHandle hr=0x{hr:X8}");
                     Failed?.Invoke("app_audio_unavailable");
+                    SafeTeardown();
                     return false;
                 }
 
@@ -371,6 +373,7 @@ namespace Fenvoria.Realtime
                 {
                     Log.Warn($"ProcessLoopbackCapture: GetService hr=0x{hr:X8}");
                     Failed?.Invoke("app_audio_unavailable");
+                    SafeTeardown();
                     return false;
                 }
                 _capture = capture;
@@ -381,6 +384,7 @@ namespace Fenvoria.Realtime
                 {
                     Log.Warn($"ProcessLoopbackCapture: Start hr=0x{hr:X8}");
                     Failed?.Invoke("app_audio_unavailable");
+                    SafeTeardown();
                     return false;
                 }
 
@@ -430,7 +434,8 @@ namespace Fenvoria.Realtime
                     var capture = _capture;
                     if (capture == null) break;
 
-                    capture.GetNextPacketSize(out var pkt);
+                    // An error here, as from GetBuffer below, ends the pump through the catch.
+                    Marshal.ThrowExceptionForHR(capture.GetNextPacketSize(out var pkt));
                     // One event can cover several packets, so the loop drains until
                     // GetNextPacketSize reports zero.
                     while (pkt != 0)
@@ -438,9 +443,11 @@ namespace Fenvoria.Realtime
                         int hr = capture.GetBuffer(
                             out nint data, out uint numFrames, out uint flags,
                             out _, out _);
-                        // A packet that can't be read leaves the inner loop without ReleaseBuffer;
-                        // the outer wait resumes on the next event.
-                        if (hr == AUDCLNT_S_BUFFER_EMPTY || hr < 0 || numFrames == 0)
+                        // An error such as a lost device ends the pump through the catch below,
+                        // which reports it; an empty packet leaves the inner loop without
+                        // ReleaseBuffer and the outer wait resumes on the next event.
+                        if (hr < 0) Marshal.ThrowExceptionForHR(hr);
+                        if (hr == AUDCLNT_S_BUFFER_EMPTY || numFrames == 0)
                             break;
 
                         // Example: 480 frames (20 ms at 24 kHz) gives 960 bytes.
@@ -462,7 +469,7 @@ namespace Fenvoria.Realtime
                         // Each GetBuffer has to be matched by ReleaseBuffer before the next
                         // GetBuffer.
                         capture.ReleaseBuffer(numFrames);
-                        capture.GetNextPacketSize(out pkt);
+                        Marshal.ThrowExceptionForHR(capture.GetNextPacketSize(out pkt));
                     }
                 }
             }
@@ -472,6 +479,7 @@ namespace Fenvoria.Realtime
                 // An error during shutdown is expected and is not reported as a failure.
                 if (!_stop)
                 {
+                    Volatile.Write(ref _running, 0);
                     try { Failed?.Invoke("app_audio_unavailable"); } catch { }
                 }
             }
@@ -529,12 +537,14 @@ namespace Fenvoria.Realtime
             try { _evt?.Set(); } catch { }
             // If the join times out, the pump may still be running while teardown releases the COM
             // objects.
-            try { _pumpThread?.Join(1500); } catch { }
+            bool pumpExited = true;
+            try { pumpExited = _pumpThread?.Join(1500) ?? true; } catch { }
 
             try { _client?.Stop(); } catch { }
 
-            // Sends the final partial chunk, which is shorter than ChunkBytes.
-            try { FlushAccum(); } catch { }
+            // Sends the final partial chunk, which is shorter than ChunkBytes; skipped while the
+            // pump still runs, since the accumulator is its own.
+            if (pumpExited) { try { FlushAccum(); } catch { } }
 
             SafeTeardown();
             Volatile.Write(ref _running, 0);
