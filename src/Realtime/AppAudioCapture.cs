@@ -39,6 +39,7 @@ public sealed class AppAudioCapture : IDisposable
 
     // Diagnostic watchdog — fires 1.5 s after Start.
     private Timer? _watchdog;
+    private Task<bool>? _opening;
     /// <summary>
     /// Long, read through Interlocked, so the watchdog sees a whole value on any platform.
     /// </summary>
@@ -65,11 +66,17 @@ public sealed class AppAudioCapture : IDisposable
     {
         try
         {
+            Task<bool> open;
             lock (_lifecycleLock)
             {
-                // A system-loopback recorder already being open counts as success, so a repeated
-                // start leaves that session running untouched.
-                if (_recorder != null) return true;
+                // A capture already open on either path counts as success, so a repeated start
+                // leaves that session running untouched. One that stopped on its own (device
+                // removed, process capture failed) is released instead, so this start opens anew.
+                if (_recorder != null || _proc != null)
+                {
+                    if (IsCapturing) return true;
+                    Stop();
+                }
                 // Flags and counters are reset under the lock before the background open, so a
                 // capture restarted after Stop begins from zero and is not blocked by the earlier
                 // stopped flag.
@@ -79,11 +86,16 @@ public sealed class AppAudioCapture : IDisposable
                 _totalBytesCaptured = 0;
                 _emittedChunks = 0;
                 IsSystemLoopback = false;
+                // The native device open runs on a pool thread; a call that overlaps one still
+                // opening joins it instead of opening a second capture.
+                open = _opening is { IsCompleted: false }
+                    ? _opening
+                    : _opening = Task.Run(() => OpenAndStart(processId));
             }
 
-            // The native device open runs on a pool thread, and ConfigureAwait(false) keeps the
-            // continuation off the caller's context, so a UI caller is not blocked by it.
-            return await Task.Run(() => OpenAndStart(processId)).ConfigureAwait(false);
+            // ConfigureAwait(false) keeps the continuation off the caller's context, so a UI
+            // caller is not blocked by it.
+            return await open.ConfigureAwait(false);
         }
         catch (Exception ex)
         {
@@ -110,6 +122,8 @@ public sealed class AppAudioCapture : IDisposable
             // A failed process open falls through to the whole-system path below, so the caller
             // still gets audio, just from every application.
             if (TryStartProcessLoopback(pid, fmt)) return true;
+            // A Stop during the open ends the start here rather than in the whole-system fallback.
+            if (_stopRequested) return false;
 
             // Process-capture init failed right now.
             Logging.Log.Warn($"AppAudioCapture: process loopback open failed → " +
@@ -151,10 +165,22 @@ public sealed class AppAudioCapture : IDisposable
             }
 
             // Published under the lock so Stop, which swaps fields out under the same lock, sees
-            // and tears down this capture.
-            lock (_lifecycleLock) _proc = capture;
+            // and tears down this capture. A Stop that ran during the open found nothing; it is
+            // re-armed here and run again below so this capture is released.
+            bool stoppedDuringOpen;
+            lock (_lifecycleLock)
+            {
+                _proc = capture;
+                stoppedDuringOpen = _stopRequested;
+                if (stoppedDuringOpen) _stopped = false;
+                else Volatile.Write(ref _capturing, 1);
+            }
+            if (stoppedDuringOpen)
+            {
+                Stop();
+                return false;
+            }
             IsSystemLoopback = false;
-            Volatile.Write(ref _capturing, 1);
             Logging.Log.Info($"AppAudioCapture: started — process loopback pid={pid} " +
                 "(self-P/Invoke, 24k mono)");
             return true;
@@ -228,7 +254,8 @@ public sealed class AppAudioCapture : IDisposable
             IsSystemLoopback = true;
             AttachAndStart(recorder, enumerator, renderDevice, "whole-system loopback (default render)",
                 wasSystem: true);
-            return true;
+            // False when a Stop during the open released the recorder again in AttachAndStart.
+            return IsCapturing;
         }
         catch (Exception ex)
         {
@@ -276,15 +303,24 @@ public sealed class AppAudioCapture : IDisposable
         recorder.StartRecording();
 
         // Fields are published only after StartRecording returned, so Stop never sees a recorder
-        // that is not running.
+        // that is not running. A Stop that ran during the open found no recorder; it is re-armed
+        // here and run again below so this recorder is released.
+        bool stoppedDuringOpen;
         lock (_lifecycleLock)
         {
             _recorder = recorder;
             _enumerator = enumerator;
             _renderDevice = renderDevice;
+            stoppedDuringOpen = _stopRequested;
+            if (stoppedDuringOpen) _stopped = false;
+            else Volatile.Write(ref _capturing, 1);
+        }
+        if (stoppedDuringOpen)
+        {
+            Stop();
+            return;
         }
 
-        Volatile.Write(ref _capturing, 1);
         Logging.Log.Info($"AppAudioCapture: started — {label} " +
             $"(system={wasSystem}, 24k mono, NAudio shared-mode)");
 
