@@ -209,9 +209,10 @@ public sealed class AppAudioCapture : IDisposable
 
     private void OnProcLoopbackFailed(string reason)
     {
-        if (_stopRequested) return;
+        if (_stopRequested || _proc == null) return;
         // A failure reported after Stop was requested is ignored, so a normal shutdown never
-        // surfaces as an error.
+        // surfaces as an error; so is one from a start that has not published the capture, since
+        // a failed process open falls back to whole-system loopback instead.
         Volatile.Write(ref _capturing, 0);
         try { Failed?.Invoke(reason); } catch { /* swallow. */ }
     }
