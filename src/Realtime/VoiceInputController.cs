@@ -63,6 +63,11 @@ namespace Fenvoria.Realtime
         /// block runs, and hotkey presses are dropped while it is set.
         /// </summary>
         private bool _sending;
+        /// <summary>
+        /// True while StartRecordingAsync awaits the microphone permission check; hotkey presses
+        /// are dropped while it is set, so a second press cannot start a second capture.
+        /// </summary>
+        private bool _starting;
         private int _remainingSeconds;
 
         public VoiceInputController(OutputWindowController output)
@@ -113,10 +118,11 @@ namespace Fenvoria.Realtime
 
         private void OnHotkeyPressed()
         {
-            // _sending is checked first because _recording is already false during a send, and a
-            // press at that point would otherwise start a second recording over the pending one.
-            if (_sending)
-                return;   // ignore presses while we're waiting on the network
+            // _sending and _starting are checked first because _recording is false during a send
+            // or a start, and a press at that point would otherwise start a second recording over
+            // the pending one.
+            if (_sending || _starting)
+                return;   // ignore presses while we're waiting on the network or the permission check
             if (_recording)
                 StopAndSend();
             else
@@ -152,8 +158,10 @@ namespace Fenvoria.Realtime
             // Gate mic access on the OS-level "Let apps access your microphone"
             // permission BEFORE allocating a recording buffer or flipping the
             // UI to the recording state.
+            _starting = true;
             Windows.Security.Authorization.AppCapabilityAccess.AppCapabilityAccessStatus status =
                 await MicAccess.EnsureAsync().ConfigureAwait(true);
+            _starting = false;
             // Returning here leaves _buffer, _mic and the UI state untouched, so a refused
             // permission leaves nothing to clean up.
             if (!MicAccess.IsAllowed(status))
