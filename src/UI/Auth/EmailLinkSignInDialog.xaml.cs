@@ -63,8 +63,7 @@ public partial class EmailLinkSignInDialog : Window
 
         if (!EmailRegex.IsMatch(email))
         {
-            var loc0 = I18n.LocalizationManager.Instance;
-            InputErrorText.Text = loc0.LookupString("EmailLinkDialog_Error_InvalidEmail");
+            InputErrorText.Text = I18n.LocalizationManager.Instance.LookupString("EmailLinkDialog_Error_InvalidEmail");
             InputErrorText.Visibility = Visibility.Visible;
             EmailTextBox.Focus();
             EmailTextBox.SelectAll();
@@ -76,8 +75,7 @@ public partial class EmailLinkSignInDialog : Window
         // window stays open until pending-email arrives or the flow errors).
         PrimaryButton.IsEnabled = false;
         EmailTextBox.IsEnabled = false;
-        var locSending = I18n.LocalizationManager.Instance;
-        PrimaryButton.Content = locSending.LookupString("EmailLinkDialog_SendingButton");
+        PrimaryButton.Content = I18n.LocalizationManager.Instance.LookupString("EmailLinkDialog_SendingButton");
 
         // A 5-minute timeout ends a wait that has no link click. It surfaces as
         // OperationCanceledException, the same as a user cancel.
