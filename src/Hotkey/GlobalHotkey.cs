@@ -44,8 +44,7 @@ public sealed class GlobalHotkey : IDisposable
         // MOD_NOREPEAT keeps a held chord from firing repeatedly while the
         // modifier stays down — without it, holding the combo would
         // re-capture every auto-repeat tick.
-        const uint MOD_NOREPEAT = 0x4000;
-        uint fsModifiers = combo.Modifiers | MOD_NOREPEAT;
+        uint fsModifiers = combo.Modifiers | HotkeyCombo.MOD_NOREPEAT;
         if (!RegisterHotKey(_source!.Handle, HotkeyId, fsModifiers, combo.VirtualKey))
         {
             int err = Marshal.GetLastWin32Error();
