@@ -174,12 +174,12 @@ namespace Fenvoria.UI.Components
             if (overlay is null) return;
 
             // The key ties overlay paths to this control so leave only fades the arcs it added.
-            var captionKey = $"__hoverMiniArc::{t.GetHashCode()}";
+            var arcTag = $"__hoverMiniArc::{t.GetHashCode()}";
             if (!fadeIn)
             {
                 for (int i = overlay.Children.Count - 1; i >= 0; i--)
                 {
-                    if (overlay.Children[i] is FrameworkElement fe && fe.Tag as string == captionKey)
+                    if (overlay.Children[i] is FrameworkElement fe && fe.Tag as string == arcTag)
                     {
                         var fade = new DoubleAnimation(fe.Opacity, 0, TimeSpan.FromMilliseconds(180)) { EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseIn } };
                         var captured = fe;
@@ -192,7 +192,7 @@ namespace Fenvoria.UI.Components
             // Leftover arcs from a fade-out that hasn't finished are dropped before a new one is
             // added, so quick re-entry never stacks arcs.
             for (int i = overlay.Children.Count - 1; i >= 0; i--)
-                if (overlay.Children[i] is FrameworkElement fe && fe.Tag as string == captionKey)
+                if (overlay.Children[i] is FrameworkElement fe && fe.Tag as string == arcTag)
                     overlay.Children.RemoveAt(i);
 
             // The arc is 55% of the control width, capped at 72. A 100px control gets 55px and a
@@ -205,7 +205,7 @@ namespace Fenvoria.UI.Components
 
             var path = new Path
             {
-                Tag = captionKey,
+                Tag = arcTag,
                 Data = ArcGeometry.Build(width, 8, crestLift: 0.7),
                 Stroke = (Brush)host.FindResource("ArcGradientHorizontalBrush"),
                 StrokeThickness = 1.4,
@@ -218,8 +218,8 @@ namespace Fenvoria.UI.Components
             Canvas.SetTop(path, hostPoint.Y);
             overlay.Children.Add(path);
 
-            var fadeIn2 = new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(180)) { EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseOut } };
-            path.BeginAnimation(UIElement.OpacityProperty, fadeIn2);
+            var fadeInAnim = new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(180)) { EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseOut } };
+            path.BeginAnimation(UIElement.OpacityProperty, fadeInAnim);
         }
     }
 }
