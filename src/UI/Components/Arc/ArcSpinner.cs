@@ -99,11 +99,11 @@ namespace Fenvoria.UI.Components.Arc
             // Parametric quadratic Bézier through start (0,h), control (w/2, h - h*(1+t)), end (w,h).
             // We convert that into keyframed X/Y animations for a clean visual sweep.
             var keyframesX = new DoubleAnimationUsingKeyFrames();
-            keyframesX.Duration = (Duration)TimeSpan.FromMilliseconds(1400);
+            keyframesX.Duration = TimeSpan.FromMilliseconds(1400);
             keyframesX.RepeatBehavior = RepeatBehavior.Forever;
 
             var keyframesY = new DoubleAnimationUsingKeyFrames();
-            keyframesY.Duration = (Duration)TimeSpan.FromMilliseconds(1400);
+            keyframesY.Duration = TimeSpan.FromMilliseconds(1400);
             keyframesY.RepeatBehavior = RepeatBehavior.Forever;
 
             // Sample the bezier at 21 points.
