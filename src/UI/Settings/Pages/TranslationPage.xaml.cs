@@ -48,8 +48,8 @@ public partial class TranslationPage : UserControl, ISettingsPage
 
     private static IReadOnlyList<ModelOption> BuildModelOptions() => new List<ModelOption>
     {
-        new ModelOption("gemini-3.1-flash-lite", "TranslationPage_Model_Fast"),
-        new ModelOption("gemini-3.5-flash", "TranslationPage_Model_Quality"),
+        new ModelOption(AppSettings.ModelIdFast, "TranslationPage_Model_Fast"),
+        new ModelOption(AppSettings.ModelIdQuality, "TranslationPage_Model_Quality"),
     };
 
     public TranslationPage()
@@ -99,13 +99,13 @@ public partial class TranslationPage : UserControl, ISettingsPage
             // Flash-Lite default.
             if (AutoModelBox.SelectedItem is null)
             {
-                AppSettings.Shared.ModelName = "gemini-3.1-flash-lite";
-                AutoModelBox.SelectedValue = "gemini-3.1-flash-lite";
+                AppSettings.Shared.ModelName = AppSettings.ModelIdFast;
+                AutoModelBox.SelectedValue = AppSettings.ModelIdFast;
             }
             if (ManualModelBox.SelectedItem is null)
             {
-                AppSettings.Shared.ManualModelName = "gemini-3.1-flash-lite";
-                ManualModelBox.SelectedValue = "gemini-3.1-flash-lite";
+                AppSettings.Shared.ManualModelName = AppSettings.ModelIdFast;
+                ManualModelBox.SelectedValue = AppSettings.ModelIdFast;
             }
         }
         finally
