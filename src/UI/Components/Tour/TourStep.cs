@@ -4,7 +4,7 @@ using System.Windows;
 namespace Fenvoria.UI.Components.Tour
 {
     /// <summary>
-    /// One step in a <see cref="TourOverlay"/>. Pairs a visual element with narrative text
+    /// One step in a <see cref="TourSpotlight"/>. Pairs a visual element with narrative text
     /// and a callout placement.
     /// </summary>
     /// <param name="Target">
