@@ -44,7 +44,7 @@ public sealed class AppSettings : INotifyPropertyChanged
 
     private HotkeyCombo _hotkey = HotkeyCombo.Default;
     private HotkeyCombo _flashHotkey = new(83u, 3u);
-    /// <summary>Visual Novel Mode hotkey. v0.3.0.</summary>
+    /// <summary>Push-to-talk voice input hotkey. v0.3.0.</summary>
     private HotkeyCombo _voiceHotkey = new(68u, 3u);
     private string? _voiceInputDeviceId;
     private string _modelName = ModelIdFast;
