@@ -1,5 +1,5 @@
 using System.Windows;
-using Services = Fenvoria.Settings.AppSettings;
+using Fenvoria.Settings;
 using Fenvoria.I18n;
 
 namespace Fenvoria.UI.Common;
@@ -15,7 +15,7 @@ public partial class ConversationGuideDialog : Window
     {
         InitializeComponent();
         // With no hotkey bound, a dash is put into the hint instead of an empty gap.
-        string hotkey = Services.Shared.ConversationHotkey?.DisplayString ?? "—";
+        string hotkey = AppSettings.Shared.ConversationHotkey?.DisplayString ?? "—";
         StopHintText.Text = string.Format(
             Fenvoria.I18n.LocalizationManager.Instance.LookupString("Conversation_Guide_StopHint"),
             hotkey);
