@@ -88,11 +88,11 @@ public partial class ConversationSourceDialog : Window
 
         try
         {
-            var ms = LocalizationManager.Instance;
+            var lm = LocalizationManager.Instance;
             var items = new List<MicItem>
             {
                 // null 表示系统默认设备。
-                new() { DisplayName = ms.LookupString("Conversation_Source_SystemDefault"), DeviceId = null },
+                new() { DisplayName = lm.LookupString("Conversation_Source_SystemDefault"), DeviceId = null },
             };
 
             IReadOnlyList<MicCapture.CaptureDevice> devices;
