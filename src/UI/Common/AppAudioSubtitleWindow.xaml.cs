@@ -162,7 +162,7 @@ public partial class AppAudioSubtitleWindow : Window
     private int _currentRate = 0;
     private EventHandler? _cultureHandler;
 
-    private System.Nullable<System.Windows.Point> _resizeStartScreen;
+    private System.Windows.Point? _resizeStartScreen;
     private System.Windows.Size _resizeStartSize;
 
     private void SchedulePersist()
