@@ -4,7 +4,7 @@ using System.Windows.Controls;
 
 namespace Fenvoria.UI.Common;
 
-// Audio-INPUT (mic) selector dialog. Uses a list_panel/permission_panel
+// Audio-INPUT (mic) selector dialog. Uses a ListPanel/PermPanel
 // structure and re-checks mic access on each reveal (Loaded and Retry).
 // Lists capture devices (<c>Realtime/MicCapture.cs</c>) with a
 // "System default" entry first; the choice persists in
