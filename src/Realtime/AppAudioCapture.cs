@@ -133,7 +133,7 @@ public sealed class AppAudioCapture : IDisposable
         else if (pid != 0)
         {
             // OS build does not support process loopback.
-            Logging.Log.Info($"AppAudioCapture: OS build {Environment.OSVersion.Version.Build} < {20348} → " +
+            Logging.Log.Info($"AppAudioCapture: OS build {Environment.OSVersion.Version.Build} < {AudioSessionScanner.ProcessLoopbackMinBuild} → " +
                 "whole-system loopback");
             RaiseDowngradeOnce();
         }
