@@ -141,7 +141,7 @@ public sealed class AppAudioConversationSession : IDisposable
         DisposeStartWatchdog();
         // Both timestamps start at "now". If _lastXlatMs stayed 0, the first tick would already
         // see more than 7000 ms of silence and could fire the detector at once.
-        var now0 = Environment.TickCount64; _lastMicSpeechMs = now0; _lastXlatMs = now0;
+        var now = Environment.TickCount64; _lastMicSpeechMs = now; _lastXlatMs = now;
         _detectTimer = new System.Threading.Timer(_ => DetectTick(), null, 150, 150); // mirror translated level ~150ms
         Logging.Log.Info("AppAudioConversationSession: capture streaming");
         Started?.Invoke();
