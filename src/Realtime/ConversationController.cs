@@ -472,8 +472,7 @@ public sealed class ConversationController : IDisposable
         // user still has somewhere to act.
         if (actionLabel != null && onAction != null)
         {
-            var t = title;
-            var ok = ToastService.ShowError(message, t, actionLabel, () => { OnUi(onAction); });
+            var ok = ToastService.ShowError(message, title, actionLabel, () => { OnUi(onAction); });
             if (!ok)
             {
                 OnUi(() => Fenvoria.UI.Home.HomeWindow.ShowOrFocus());
