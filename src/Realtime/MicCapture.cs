@@ -415,7 +415,7 @@ namespace Fenvoria.Realtime
                 try { recorder.DataAvailable -= OnDataAvailable; } catch { }
                 try { recorder.RecordingStopped -= OnRecordingStopped; } catch { }
                 try { recorder.StopRecording(); }
-                catch (Exception eop) { Log.Warn("MicCapture: StopRecording failed: " + eop.Message); }
+                catch (Exception ex) { Log.Warn("MicCapture: StopRecording failed: " + ex.Message); }
                 try { recorder.Dispose(); } catch { }
             }
 
