@@ -36,14 +36,14 @@ namespace Fenvoria.Realtime
         /// AUTOCONVERTPCM with SRC_DEFAULT_QUALITY lets Initialize accept our fixed 24 kHz mono
         /// format instead of the engine mix format.
         /// </summary>
-        private const uint AUDCLNT_STREAMFLAGS_AUTOCONVERTPCM = unchecked((uint)0x80000000);
+        private const uint AUDCLNT_STREAMFLAGS_AUTOCONVERTPCM = 0x80000000;
         private const uint AUDCLNT_STREAMFLAGS_SRC_DEFAULT_QUALITY = 0x08000000;
         private const int WAVE_FORMAT_PCM = 1;
         /// <summary>
         /// A success code (non-negative), so checking hr &lt; 0 alone would not catch it; the pump
         /// tests for it explicitly.
         /// </summary>
-        private const int AUDCLNT_S_BUFFER_EMPTY = unchecked((int)0x08890001);
+        private const int AUDCLNT_S_BUFFER_EMPTY = 0x08890001;
         private const uint BUFFER_CAPTURE_FLAG_SILENT = 0x2;
 
         // ---------------- state ----------------
