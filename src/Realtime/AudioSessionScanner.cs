@@ -148,7 +148,7 @@ public static class AudioSessionScanner
             Log.Info($"AudioSessionScanner: {list.Count} app(s) " +
                      $"(process-loopback supported={SupportsProcessLoopback}, " +
                      $"OS build {Environment.OSVersion.Version.Build})");
-            return (IReadOnlyList<PlayingApp>)list;
+            return list;
         }).ConfigureAwait(false);
     }
 }

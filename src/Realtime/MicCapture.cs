@@ -94,8 +94,7 @@ namespace Fenvoria.Realtime
                 {
                     Log.Warn("MicCapture: enumerate capture devices failed: " + e.Message);
                 }
-                // The cast gives the lambda the same return type as the declared task result.
-                return (IReadOnlyList<CaptureDevice>)list;
+                return list;
             }).ConfigureAwait(false);
         }
 
