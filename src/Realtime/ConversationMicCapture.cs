@@ -10,7 +10,7 @@ using WinrtAppCapabilityAccessStatus =
 namespace Fenvoria.Realtime;
 
 /// <summary>
-/// PCM16 24 kHz mono 100 ms-chunk microphone capture implemented over
+/// PCM16 24 kHz mono 200 ms-chunk microphone capture implemented over
 /// NAudio <see cref="WasapiRecorder"/> (NAudio3).
 /// </summary>
 /// <remarks>
@@ -32,10 +32,10 @@ public sealed class ConversationMicCapture : IDisposable
     private const int TargetChannels = 1;
     private const int TargetBitsPerSample = 16;
     /// <summary>
-    /// 24000 samples/s × 2 bytes × 1 channel = 48000 bytes/s, so 100 ms is 4800 samples or 9600
+    /// 24000 samples/s × 2 bytes × 1 channel = 48000 bytes/s, so 200 ms is 4800 samples or 9600
     /// bytes; the flush check relies on this size exactly matching the accumulation buffer.
     /// </summary>
-    private const int ChunkBytes = 9_600; // 100 ms at 24 kHz mono int16
+    private const int ChunkBytes = 9_600; // 200 ms at 24 kHz mono int16
 
     public event Action<byte[]>? PcmChunk;
     public event Action<string>? Failed;
