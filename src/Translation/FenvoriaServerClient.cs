@@ -296,10 +296,10 @@ namespace Fenvoria.Translation
                 // The using blocks end before the network await, so the native encode buffers are
                 // not held across the request.
                 using (var skImage = SKImage.FromBitmap(src))
-                using (var data = skImage.Encode(SKEncodedImageFormat.Jpeg, JpegQuality))
+                using (var jpeg = skImage.Encode(SKEncodedImageFormat.Jpeg, JpegQuality))
                 using (var ms = new MemoryStream())
                 {
-                    data.SaveTo(ms);
+                    jpeg.SaveTo(ms);
                     var bytes = ms.ToArray();
                     base64 = Convert.ToBase64String(bytes);
                     Logging.Log.Info($"Image encode: JPEG q{JpegQuality} → {bytes.Length / 1024} KB ({src.Width}×{src.Height})");
@@ -318,8 +318,8 @@ namespace Fenvoria.Translation
                 if (flash)
                     body["flash"] = true;
 
-                var data2 = await CallAsync("translateImage", body, ct).ConfigureAwait(false);
-                var payload = data2.Deserialize<TranslateImageResultPayload>(JsonOptions);
+                var data = await CallAsync("translateImage", body, ct).ConfigureAwait(false);
+                var payload = data.Deserialize<TranslateImageResultPayload>(JsonOptions);
                 if (payload?.Pairs == null)
                     throw new ServerException("MalformedResponse", "translateImage response missing 'pairs'");
 
