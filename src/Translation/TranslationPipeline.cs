@@ -302,12 +302,11 @@ public sealed class TranslationPipeline : IDisposable
                                            StringComparer.OrdinalIgnoreCase);
         var prefix = LocalizationManager.Instance.LookupString("Region_AutoNamePrefix");
         int seq = 1;
-        string baseName;
+        string name;
         // The numbering picks the lowest free number. For example, with "Region 1" and "Region 3"
         // stored, the new name is "Region 2".
-        do { baseName = $"{prefix} {seq++}"; }
-        while (existing.Contains(baseName));
-        var name = baseName;
+        do { name = $"{prefix} {seq++}"; }
+        while (existing.Contains(name));
 
         var newRegion = new SavedRegion
         {
@@ -380,7 +379,7 @@ public sealed class TranslationPipeline : IDisposable
         var panelH = (int)System.Math.Round(92.0 * dpi / 96.0);
 
         _regionSelector.Begin(LocalizationManager.Instance.LookupString("Region_Prompt_Step2"),
-            new System.Nullable<RECT>(_captureRectPx),
+            _captureRectPx,
             chipTitle: "Chat area",
             chipWidth: panelW,
             chipHeight: panelH,
