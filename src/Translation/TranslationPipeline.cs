@@ -551,10 +551,10 @@ public sealed class TranslationPipeline : IDisposable
             mapping.Title,
             mapping.Message);
         // Store updates go through the dispatcher, so this method may be called from any thread.
-        var loadIds = await Application.Current.Dispatcher.InvokeAsync(
+        var ids = await Application.Current.Dispatcher.InvokeAsync(
             () => OutputController.Store.AppendPlaceholders(new[] { inline }));
         await Application.Current.Dispatcher.InvokeAsync(() =>
-            OutputController.Store.Resolve(loadIds, new[] { inline }));
+            OutputController.Store.Resolve(ids, new[] { inline }));
         // A toast that can't be shown still leaves the inline entry, and the error is also logged.
         if (!shown)
         {
