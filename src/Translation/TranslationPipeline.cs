@@ -86,7 +86,7 @@ public sealed class TranslationPipeline : IDisposable
         };
         OutputController.ClearRequested += () =>
         {
-            // Per FR-12.7 / FR-13.5: drop the dedup cache and the in-flight
+            // Drop the dedup cache and the in-flight
             // image-result reorder buffer so the next call's response always
             // lands in a clean state. Without this, a manual Clear right after
             // a long burst can leave the imposed-ordering buffer holding seqs
@@ -103,8 +103,8 @@ public sealed class TranslationPipeline : IDisposable
             if (IsBursting) StopBurst();
             else StartBurst();
         };
-        // Per-entry manual retranslate from the Output window's context menu
-        // (v0.5.2). Bypasses the dedup cache (user explicitly chose to retry) and
+        // Per-entry manual retranslate from the Output window's context menu.
+        // Bypasses the dedup cache (user explicitly chose to retry) and
         // doesn't reset the burst state.
         OutputController.RetranslateRequested += entry =>
         {
@@ -145,7 +145,7 @@ public sealed class TranslationPipeline : IDisposable
         ToggleInternal();
     }
 
-    /// Flash translate (FR-22). Starts a one-shot region selection that
+    /// Flash translate. Starts a one-shot region selection that
     /// captures + translates without changing the persistent pipeline
     /// state. The result window opens for the selected rect.
     public void BeginFlashTranslate()
@@ -167,7 +167,7 @@ public sealed class TranslationPipeline : IDisposable
         }
 
         _flashSelectionInProgress = true;
-        // v0.5.2 (FR-19.2): close both home and settings windows when any
+        // Close both home and settings windows when any
         // selection overlay takes over the display, so they don't occlude it.
         HomeWindow.Close();
         SettingsWindow.Close();
@@ -331,7 +331,7 @@ public sealed class TranslationPipeline : IDisposable
 
     private void StartSelectingCaptureRegion()
     {
-        // v0.5.2 (FR-19.2): close home/settings while the selection overlay is up.
+        // Close home/settings while the selection overlay is up.
         HomeWindow.Close();
         SettingsWindow.Close();
         Current = State.AwaitingCaptureRegion;
@@ -581,7 +581,7 @@ public sealed class TranslationPipeline : IDisposable
         Current = State.Idle;
     }
 
-    // MARK: - Burst mode (FR-13)
+    // MARK: - Burst mode
 
     /// <summary>
     /// When true, the periodic capture timer is running.
