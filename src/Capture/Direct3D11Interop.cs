@@ -38,7 +38,7 @@ internal static class Direct3D11Interop
     {
         // QueryInterface takes its own reference; disposal releases it after the call, and the
         // WinRT device keeps whatever it needs.
-        using var dxgiDevice = ((SharpGen.Runtime.ComObject)d3dDevice).QueryInterface<DxIDXGIDevice>();
+        using var dxgiDevice = d3dDevice.QueryInterface<DxIDXGIDevice>();
 
         int hr = CreateDirect3D11DeviceFromDXGIDevice(dxgiDevice.NativePointer, out var graphicsDevice);
         if (hr != 0) throw Marshal.GetExceptionForHR(hr) ?? new InvalidOperationException("CreateDirect3D11DeviceFromDXGIDevice failed");
