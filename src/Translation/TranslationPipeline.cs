@@ -271,7 +271,7 @@ public sealed class TranslationPipeline : IDisposable
         Log.Info($"Loaded saved region '{region.Name}': capture={_captureRectPx.Width}×{_captureRectPx.Height}");
     }
 
-    /// Auto-save (or update-in-place) after a successful ENTER_READY. If a
+    /// Auto-save (or update-in-place) after a successful EnterReady. If a
     /// region with the same capture+output rects (within a small tolerance)
     /// already exists, just touch its LastUsedUnixSeconds. Otherwise create
     /// a new SavedRegion named with a localized prefix and a running number.

@@ -17,7 +17,7 @@ public sealed class OutputWindowController : System.ComponentModel.INotifyProper
 {
     /// <summary>
     /// Decorative mic-tray state binding for the output window. Becomes Recording
-    /// (time countdown) or ArmedForNext (until next utterance) only while the
+    /// (time countdown) or Sending (while the clip is sent) only while the
     /// realtime-voice tray is engaged. The host pushes values through
     /// <see cref="SetVoiceState"/>.
     /// </summary>
